@@ -1,0 +1,10 @@
+namespace SoldeVex.PriveBex.Data.Access
+{
+    public enum WhereClauseOperator
+    {
+        Equal,
+        NotEqual,
+        LessThanEqual,
+        GreaterThanEqual
+    }
+}
