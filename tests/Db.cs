@@ -15,7 +15,7 @@ namespace SoldeVex.PriveBex.Tests
     /// </summary>
     static class Db
     {
-        public const string Token = "token-tester";
+        public static readonly string Token = "token-tester";
 
         static Db()
         {

@@ -11,7 +11,7 @@ namespace SoldeVex.PriveBex.Business.BN
     public class LoanManagement:ILoanManagement
     {
         /// <summary>
-        /// Shared between SubmitLoanHeader and CRUDLoanDetail within one save. It carries state
+        /// The header sequence SubmitLoanHeader last set or read. It carries state
         /// across calls on the same instance.
         /// </summary>
         private String HeaderSequence = "";
@@ -297,10 +297,7 @@ namespace SoldeVex.PriveBex.Business.BN
                     }
                     List<WhereClause> wheres2 = new List<WhereClause>();
                     wheres2.Add(new WhereClause() { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = EmployeeID.ToString() });
-                    // This filter reads the instance field set by SubmitLoanHeader, not the
-                    // HeaderSeq parameter, so SubmitLoanHeader must have run on this instance
-                    // first within the same save.
-                    wheres2.Add(new WhereClause() { FieldName = "HeaderSequence", Operator = WhereClauseOperator.Equal, TargetValue = HeaderSequence.ToString() });
+                    wheres2.Add(new WhereClause() { FieldName = "HeaderSequence", Operator = WhereClauseOperator.Equal, TargetValue = HeaderSeq.ToString() });
                     // seq holds the Sequence of the last row in detail after the loop, so this
                     // selects stored rows whose Sequence differs from that one value.
                     wheres2.Add(new WhereClause() { FieldName = "Sequence", Operator = WhereClauseOperator.NotEqual, TargetValue = seq.ToString() });
