@@ -246,10 +246,9 @@ namespace SoldeVex.PriveBex.Business.BN
             }
             finally
             {
-                // The commit depends only on errorMessage being empty. The transaction is rolled
-                // back on every error path above, and CloseTransaction always runs. The simulate
-                // and forceAction flags are not consulted here.
-                if (errorMessage.text == "" || errorMessage.text == null)
+                // The commit needs errorMessage empty and simulate false. Otherwise CloseTransaction,
+                // which always runs, rolls back what is still open. forceAction is not consulted.
+                if (!simulate && (errorMessage.text == "" || errorMessage.text == null))
                 {
                     (db as DatabaseBase).Database.CommitTransaction();
                 }
@@ -2134,21 +2133,27 @@ namespace SoldeVex.PriveBex.Business.BN
 
                     #region Delete ECM
 
-                    // No employee condition is set, so any employee's entry with the same wage
-                    // type and dates also matches.
+                    // The posting that SaveHeaderClaim made: this employee's entry of the wage
+                    // type, dated on PaidDate.
                     whereClauses.Clear();
+                    whereClauses.Add(new WhereClause
+                    {
+                        FieldName = "EmployeeID",
+                        Operator = WhereClauseOperator.Equal,
+                        TargetValue = vEmployeeID
+                    });
                     whereClauses.Add(new WhereClause
                     {
                         FieldName = "StartDate",
                         Operator = WhereClauseOperator.Equal,
-                        TargetValue = vSolreraScheduleDate
+                        TargetValue = headerEntity["PaidDate"].ToString()
                     });
 
                     whereClauses.Add(new WhereClause
                     {
                         FieldName = "EndDate",
                         Operator = WhereClauseOperator.Equal,
-                        TargetValue = vEndDate
+                        TargetValue = headerEntity["PaidDate"].ToString()
                     });
 
                     whereClauses.Add(new WhereClause
@@ -2158,15 +2163,12 @@ namespace SoldeVex.PriveBex.Business.BN
                         TargetValue = vWageTypeCoverage
                     });
 
-                    // The payroll entry is matched by wage type and the header's own StartDate and
-                    // EndDate. It is not matched by PaidDate, which was used when posting, so an
-                    // entry dated differently is not found.
-                    var ph = db.GetData("PHRPA0004", whereClauses);
+                    var ph = db.GetData("PHRPA0005", whereClauses);
 
                     if (ph.Count() > 0)
                     {
-                        SolreraDataTable dt2 = new SolreraDataTable(db, "PHRPA0004");
-                        dt2.FieldStructure = db.GetTableStructure("PHRPA0004").ToList();
+                        SolreraDataTable dt2 = new SolreraDataTable(db, "PHRPA0005");
+                        dt2.FieldStructure = db.GetTableStructure("PHRPA0005").ToList();
 
                         if (dt2.DeleteDataRows != null)
                             dt2.DeleteDataRows.Clear();
@@ -3278,8 +3280,8 @@ namespace SoldeVex.PriveBex.Business.BN
                     decimal vTransactionLimit = decimal.Parse(item1["TransactionLimit"].ToString());
                     decimal vTransactionFrequency = decimal.Parse(item1["TransactionFrequency"].ToString());
                     // TransactionPeriod is read as a number of days. When it is nonzero, the claim
-                    // count covers only a window measured from StartDate. When it is zero, the
-                    // count covers every claim of this treatment type.
+                    // count covers only a window reaching back from StartDate. When it is zero,
+                    // the count covers every claim of this treatment type.
                     decimal vTransactionPeriod = decimal.Parse(item1["TransactionPeriod"].ToString());
 
 
@@ -3292,10 +3294,10 @@ namespace SoldeVex.PriveBex.Business.BN
                             double vPeriod = 0;
                             double.TryParse(vTransactionPeriod.ToString(), out vPeriod);
                             DateTime tempStartDate = DateConverter.Instance.DateStrDB8ToDatetime(StartDate);
-                            // Example: a StartDate of 20240110 with a period of 30 gives a window
-                            // edge of 20240209. Headers starting on or after that date and ending
+                            // Example: a StartDate of 20240209 with a period of 30 gives a window
+                            // edge of 20240110. Headers starting on or after that date and ending
                             // by EndDate are counted.
-                            DateTime tempEndDate = tempStartDate.AddDays(vPeriod);
+                            DateTime tempEndDate = tempStartDate.AddDays(-vPeriod);
                             string tempDateEnd = DateConverter.Instance.DatetimeToDateStrDB8(tempEndDate);
 
                             whereClauses.Clear();
@@ -3340,7 +3342,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                 {
                                     FieldName = "HeaderSequence",
                                     Operator = WhereClauseOperator.Equal,
-                                    TargetValue = (int)items["ItemOPHRPA0042"]
+                                    TargetValue = (int)items["HeaderSequence"]
                                 });
                                 whereClauses.Add(new WhereClause
                                 {
@@ -3395,7 +3397,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                 {
                                     FieldName = "HeaderSequence",
                                     Operator = WhereClauseOperator.Equal,
-                                    TargetValue = (int)items["ItemOPHRPA0042"]
+                                    TargetValue = (int)items["HeaderSequence"]
                                 });
                                 whereClauses.Add(new WhereClause
                                 {
@@ -3419,11 +3421,11 @@ namespace SoldeVex.PriveBex.Business.BN
 
                     }
 
-                    // CovCompanyInLimit is applied below the limit and CovCompanyOverLimit at or
-                    // above it. Example: TotalAmount 400, limit 1000 and 80% gives 320.
-                    // TotalAmount 1500, limit 1000 and 50% gives 500, always based on the limit,
-                    // not on the amount.
-                    if (vCostBySelf < vTransactionLimit)
+                    // CovCompanyInLimit is applied below the limit, or always when the limit is 0
+                    // (no limit), and CovCompanyOverLimit at or above it. Example: TotalAmount
+                    // 400, limit 1000 and 80% gives 320. TotalAmount 1500, limit 1000 and 50%
+                    // gives 500, always based on the limit, not on the amount.
+                    if (vCostBySelf < vTransactionLimit || vTransactionLimit == 0)
                     {
                         decimal resultPrice = vCostBySelf * (vCostBySelfCalculate / 100);
 
@@ -3450,10 +3452,10 @@ namespace SoldeVex.PriveBex.Business.BN
 
                             // When the balance cannot cover the line, the line receives what is
                             // left and the balance drops to zero. Example: balance 100 and price
-                            // 320 gives coverage 0, not 100, because the balance is reduced before
-                            // it is assigned.
+                            // 320 gives coverage 100.
                             if (balancePlafond < resultPrice)
                             {
+                                item2["CoverageByCompany"] = balancePlafond;
 
                                 // A balance already at zero is left at zero, so every later line
                                 // in the batch gets zero coverage.
@@ -3462,8 +3464,6 @@ namespace SoldeVex.PriveBex.Business.BN
 
                                 if (balancePlafond < 0)
                                     balancePlafond = 0;
-
-                                item2["CoverageByCompany"] = balancePlafond;
 
                             }
                             else
@@ -3503,14 +3503,13 @@ namespace SoldeVex.PriveBex.Business.BN
                             // applied to the over-limit price.
                             if (balancePlafond < resultPrice)
                             {
+                                item2["CoverageByCompany"] = balancePlafond;
 
                                 if (balancePlafond != 0)
                                     balancePlafond = balancePlafond - resultPrice;
 
                                 if (balancePlafond < 0)
                                     balancePlafond = 0;
-
-                                item2["CoverageByCompany"] = balancePlafond;
 
                             }
                             else
@@ -3985,15 +3984,14 @@ namespace SoldeVex.PriveBex.Business.BN
                                     TargetValue = StartDate
                                 });
 
-                                // Only a single reject status is excluded here, because the whole
-                                // Value1 string is compared as one value. A multi-status list
-                                // matches no status.
-                                whereClauses.Add(new WhereClause
-                                {
-                                    FieldName = "ClaimStatus",
-                                    Operator = WhereClauseOperator.NotEqual,
-                                    TargetValue = value1
-                                });
+                                // Every status of the comma-separated reject list is excluded.
+                                foreach (string rejectStatus in value1.Split(','))
+                                    whereClauses.Add(new WhereClause
+                                    {
+                                        FieldName = "ClaimStatus",
+                                        Operator = WhereClauseOperator.NotEqual,
+                                        TargetValue = rejectStatus
+                                    });
 
                                 var Header = db.GetData("phrpa0042", whereClauses);
 
@@ -4027,12 +4025,13 @@ namespace SoldeVex.PriveBex.Business.BN
                                         TargetValue = StartDate
                                     });
 
-                                    whereClauses.Add(new WhereClause
-                                    {
-                                        FieldName = "ClaimStatus",
-                                        Operator = WhereClauseOperator.NotEqual,
-                                        TargetValue = value1
-                                    });
+                                    foreach (string rejectStatus in value1.Split(','))
+                                        whereClauses.Add(new WhereClause
+                                        {
+                                            FieldName = "ClaimStatus",
+                                            Operator = WhereClauseOperator.NotEqual,
+                                            TargetValue = rejectStatus
+                                        });
 
                                     Detail = db.GetData("phrpa0042", whereClauses);
                                 }
@@ -4236,6 +4235,7 @@ namespace SoldeVex.PriveBex.Business.BN
                 foreach (var item in data)
                 {
                     whereClauses.Clear();
+                    errorMessage = new SolreraMessage();
 
                     // The status and change fields are removed and added again so that Add does
                     // not throw on existing keys. ClaimStatus then carries the new value into
@@ -4271,8 +4271,8 @@ namespace SoldeVex.PriveBex.Business.BN
                     if (data1.Count() > 0)
                     {
                         // Each claim is saved in its own SaveClaim transaction, so earlier claims
-                        // stay committed when a later one fails. errorMessage is shared across
-                        // claims, so one failure marks every claim after it as failed.
+                        // stay committed when a later one fails. Each claim gets an errorMessage
+                        // of its own.
                         SaveClaim(db, temp0, data1, ActionSave.Edit, false, false, Token, ref errorMessage);
 
                         if (!string.IsNullOrEmpty(errorMessage.text))
@@ -4283,6 +4283,7 @@ namespace SoldeVex.PriveBex.Business.BN
                         }
                     }
                 }
+                result.success = result.message == null;
             }
             catch (Exception ex)
             {
