@@ -1492,9 +1492,7 @@ namespace SoldeVex.PriveBex.Business.BN
                     foreach (var item in detail)
                     {
                         Dictionary<string, object> dtl = item as Dictionary<string, object>;
-                        // A Sequence held as a number rather than a string counts as empty under
-                        // the "as string" test and gets overwritten.
-                        if (string.IsNullOrEmpty(dtl["Sequence"] as string))
+                        if (string.IsNullOrEmpty(Convert.ToString(dtl["Sequence"])))
                         {
                             // Blank sequences are numbered upward from the number of incoming
                             // rows, counting every row, not just the blank ones. Example: with 3
@@ -2497,9 +2495,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                     {
                                         itemPlafond.Add("Plafond", vPlafondNominal);
                                         itemPlafond.Add("PlafondRemain", vPlafondNominal);
-                                        // When no component list exists, this row is not added to
-                                        // the result, unlike the family branch, which adds it with
-                                        // zero.
+                                        DataPlafond.Add(itemPlafond);
                                         continue;
                                     }
                                     else
@@ -2840,11 +2836,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                                 TargetValue = vWagetypeBase
                                             });
 
-                                            // The family branch reads its components from
-                                            // "WTBase", while the employee branch reads from
-                                            // "PHRPYCU0305". A missing list here still adds a zero
-                                            // row.
-                                            var iData = db.GetData("WTBase", whereClauses);
+                                            var iData = db.GetData("PHRPYCU0305", whereClauses);
 
                                             if (iData.Count() == 0)
                                             {
