@@ -8,7 +8,7 @@ top=$(cd "$(dirname "$0")/../.." && pwd)
 data="$top/.mariadb"
 sock="$data/mariadb.sock"
 
-if [ ! -x /usr/sbin/mariadbd ]; then
+if [ ! -x /usr/sbin/mariadbd ] || ! command -v mariadb-admin >/dev/null; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null
 fi
