@@ -38,7 +38,6 @@ namespace SoldeVex.PriveBex.Data.Core
         {
             if (!TransactionEnabled)
                 return;
-            CloseTransaction();
             connection = SqlServerConnection.Open(server, database, user, password);
             transaction = connection.BeginTransaction();
         }
