@@ -103,11 +103,6 @@ namespace SoldeVex.PriveBex.Tests
                 "Plafond", plafond, "PlafondRemain", plafond, "PlafondUsed", 0m);
         }
 
-        static List<Dictionary<string, object>> Stored(string table, string id)
-        {
-            return Rows("SELECT * FROM " + table + " WHERE EmployeeID = @p0 ORDER BY 2, 3", id);
-        }
-
         [Fact]
         public void C4_SavePlafondMasterDataAddsAndEditKeepsTheRowsSent()
         {

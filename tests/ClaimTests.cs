@@ -70,11 +70,6 @@ namespace SoldeVex.PriveBex.Tests
             return (decimal)Rows("SELECT PlafondRemain FROM PHRPA0041 WHERE EmployeeID = @p0", id).Single()["PlafondRemain"];
         }
 
-        static List<Dictionary<string, object>> Stored(string table, string id)
-        {
-            return Rows("SELECT * FROM " + table + " WHERE EmployeeID = @p0 ORDER BY 2, 3", id);
-        }
-
         [Fact]
         public void C1_SaveClaimStoresItTakesTheAllowanceAndPostsToPayroll()
         {

@@ -33,6 +33,14 @@ namespace SoldeVex.PriveBex.Tests
             return ((DatabaseBase)DatabaseFactory.Create()).Database.Query(sql, values);
         }
 
+        /// <summary>
+        /// The employee's rows of a table, in key order.
+        /// </summary>
+        public static List<Dictionary<string, object>> Stored(string table, string employee)
+        {
+            return Rows("SELECT * FROM " + table + " WHERE EmployeeID = @p0 ORDER BY 2, 3", employee);
+        }
+
         public static Dictionary<string, object> Row(params object[] pairs)
         {
             Dictionary<string, object> row = new Dictionary<string, object>();

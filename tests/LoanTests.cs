@@ -149,7 +149,7 @@ namespace SoldeVex.PriveBex.Tests
             return message;
         }
 
-        static List<int> Stored(string table, string employee)
+        static List<int> StoredIds(string table, string employee)
         {
             return Rows("SELECT HeaderSequence * 10 + Sequence AS Id FROM " + table + " WHERE EmployeeID = @p0 ORDER BY Id", employee)
                 .Select(r => System.Convert.ToInt32(r["Id"])).ToList();
@@ -171,9 +171,9 @@ namespace SoldeVex.PriveBex.Tests
 
             Assert.Null(message.text);
             Assert.Equal(new List<int> { 1, 2 }, Rows("SELECT HeaderSequence FROM PHRPA0032 WHERE EmployeeID = 'LM1' ORDER BY 1").Select(r => (int)r["HeaderSequence"]));
-            Assert.Equal(new List<int> { 11, 21 }, Stored("PHRPA0033", "LM1"));
-            Assert.Equal(new List<int> { 11, 21 }, Stored("PHRPA0034", "LM1"));
-            Assert.Equal(new List<int> { 11, 12, 21, 22 }, Stored("PHRPA0035", "LM1"));
+            Assert.Equal(new List<int> { 11, 21 }, StoredIds("PHRPA0033", "LM1"));
+            Assert.Equal(new List<int> { 11, 21 }, StoredIds("PHRPA0034", "LM1"));
+            Assert.Equal(new List<int> { 11, 12, 21, 22 }, StoredIds("PHRPA0035", "LM1"));
         }
 
         [Fact]
@@ -190,8 +190,8 @@ namespace SoldeVex.PriveBex.Tests
             wrong[0]["StartDate"] = "20270101";
             SolreraMessage refused = SaveLoan("LM2", "", ActionSave.INSERT, false, wrong, Detail("LM2", "", 1));
 
-            Assert.Equal(new List<int> { 11, 13 }, Stored("PHRPA0035", "LM2"));
-            Assert.Equal(new List<int> { 11 }, Stored("PHRPA0033", "LM2"));
+            Assert.Equal(new List<int> { 11, 13 }, StoredIds("PHRPA0035", "LM2"));
+            Assert.Equal(new List<int> { 11 }, StoredIds("PHRPA0033", "LM2"));
             Assert.Null(simulated.text);
             Assert.Contains("is after", refused.text);
             Assert.Single(Rows("SELECT * FROM PHRPA0032 WHERE EmployeeID = 'LM2'"));
@@ -207,7 +207,7 @@ namespace SoldeVex.PriveBex.Tests
             new LoanManagement().CRUDLoanPayment(DatabaseFactory.Create(), "LM3", "1", Detail("LM3", "1", 1, 3), ActionSave.UPDATE,
                 UserData.GetByToken(Token), Token, ref message);
 
-            Assert.Equal(new List<int> { 11, 13 }, Stored("PHRPA0033", "LM3"));
+            Assert.Equal(new List<int> { 11, 13 }, StoredIds("PHRPA0033", "LM3"));
         }
 
         [Fact]
@@ -222,9 +222,9 @@ namespace SoldeVex.PriveBex.Tests
 
             Assert.Null(message.text);
             Assert.Empty(Rows("SELECT * FROM PHRPA0032 WHERE EmployeeID = 'LM4'"));
-            Assert.Empty(Stored("PHRPA0033", "LM4"));
-            Assert.Empty(Stored("PHRPA0034", "LM4"));
-            Assert.Empty(Stored("PHRPA0035", "LM4"));
+            Assert.Empty(StoredIds("PHRPA0033", "LM4"));
+            Assert.Empty(StoredIds("PHRPA0034", "LM4"));
+            Assert.Empty(StoredIds("PHRPA0035", "LM4"));
         }
     }
 }
