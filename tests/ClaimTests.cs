@@ -120,6 +120,17 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Equal(1000m, Remain("CS5"));
         }
 
+        [Fact]
+        public void C1_EditThatChangesOnlyTheStatusLeavesTheAllowance()
+        {
+            Employee("CS6");
+            Save(ActionSave.Add, Claim("CS6", "", "01", 300m), Line("CS6", "", 1, "LAB", 300m));
+
+            Save(ActionSave.Edit, Claim("CS6", "1", "03", 300m), Line("CS6", "1", 1, "LAB", 300m));
+
+            Assert.Equal(760m, Remain("CS6"));
+        }
+
         static SolreraMessage Delete(string id, string status)
         {
             SolreraMessage message = new SolreraMessage();
@@ -206,17 +217,20 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C9_SaveDetailClaim2StoresTheLinesAndTakesTheirSumInOneStep()
+        public void C9_SaveDetailClaim2StoresTheLinesAndTakesTheirSumOnce()
         {
-            Employee("CT1");
+            Employee("CT1", 900m);
             Run("INSERT INTO PHRPA0042 (EmployeeID, HeaderSequence, StartDate, EndDate) VALUES ('CT1', 1, '20260310', '20260310')");
             SolreraMessage message = new SolreraMessage();
 
             new Medical().SaveDetailClaim2(DatabaseFactory.Create(), "1", Claim("CT1", "1", "01", 500m),
                 new List<Dictionary<string, object>> { Line("CT1", "", 1, "DOC", 300m), Line("CT1", "", 2, "LAB", 200m) }, UserData.GetByToken(Token), ref message);
-
             Assert.Equal(2, Stored("PHRPA0043", "CT1").Count);
-            Assert.Equal(500m, Remain("CT1"));
+            new Medical().SaveDetailClaim2(DatabaseFactory.Create(), "1", Claim("CT1", "1", "01", 500m),
+                Stored("PHRPA0043", "CT1"), UserData.GetByToken(Token), ref message);
+
+            Dictionary<string, object> allowance = Stored("PHRPA0041", "CT1").Single();
+            Assert.Equal((400m, 600m), (allowance["PlafondRemain"], allowance["PlafondUsed"]));
         }
 
         static SolreraResult CheckFrequency(string id)

@@ -910,10 +910,13 @@ namespace SoldeVex.PriveBex.Business.BN
                                 // exception reaches SaveClaim, which rolls back.
                                 Dictionary<string, object> existingRow = existingData.Where(a => a["Sequence"].ToString() == row["Sequence"].ToString()).First();
                                 vCostBeforeDel = decimal.Parse(existingRow["CoverageByCompany"].ToString());
-                                // The adjustment is the difference between the stored raw
-                                // CoverageByCompany and the recalculated company share of the new
-                                // amount. Example: stored 500 and new share 400 gives 100 returned
-                                // to the balance.
+                                // The stored CoverageByCompany goes through the same coverage rule,
+                                // and the difference of the two company shares is returned to the
+                                // balance. Example: stored share 500 and new share 400 gives 100
+                                // back; a line saved again unchanged gives 0.
+                                vCostBeforeDel = vCostBeforeDel < TransactionLimit || TransactionLimit == 0
+                                    ? vCostBeforeDel * (CovCompanyInLimit / 100)
+                                    : TransactionLimit * (CovCompanyOverLimit / 100);
                                 decimal resetCostBySelf = vCostBeforeDel - vCostBySelf;
 
                                 Dictionary<string, object> masterPlafondData = GetPlafondMedical(db,
@@ -3530,8 +3533,9 @@ namespace SoldeVex.PriveBex.Business.BN
         } //CalculateClaim(string EmployeeID, string TreatmentType, string FamilyCategory, string StartDate, string EndDate, List<Dictionary<string, object>> Claim) 
 
         /// <summary>
-        /// This syncs the claim lines like SaveDetailClaim, then deducts the sum of all sent
-        /// CoverageByCompany, less that of deleted lines, from the remaining allowance in one step.
+        /// This syncs the claim lines like SaveDetailClaim, then deducts the change in
+        /// CoverageByCompany (new lines in full, stored lines by their change, less deleted lines)
+        /// from the remaining allowance in one step.
         /// </summary>
         public void SaveDetailClaim2(IDatabase db, String HeaderSeq,
             Dictionary<string, object> headerEntity, IEnumerable<Dictionary<string, object>> detail,
@@ -3640,9 +3644,9 @@ namespace SoldeVex.PriveBex.Business.BN
                 foreach (var item in detail)
                 {
                     item["EmployeeID"] = vEmployeeID;
-                    // Every sent line counts in full, whether new or already stored, so a repeated
-                    // save deducts the same amount again.
-                    newCostBySelf = newCostBySelf + decimal.Parse(item["CoverageByCompany"].ToString());
+                    // A new line counts in full, a line already stored only by its change.
+                    newCostBySelf = newCostBySelf + decimal.Parse(item["CoverageByCompany"].ToString())
+                        - existingData.Where(r => r["Sequence"].ToString() == item["Sequence"].ToString()).Sum(r => decimal.Parse(r["CoverageByCompany"].ToString()));
                 }
 
                 foreach (var item in detail)
@@ -3822,7 +3826,7 @@ namespace SoldeVex.PriveBex.Business.BN
                     decimal vPlafondUsed = 0;
 
                     decimal newBalPlafond = vBalancePlafond - newCostBySelf;
-                    vPlafondUsed = newCostBySelf;
+                    vPlafondUsed = decimal.Parse(tempRemainPlafond1["Plafond"].ToString()) - newBalPlafond;
 
                     // The remaining balance never goes below zero. When it would, used is set to
                     // the full Plafond.
