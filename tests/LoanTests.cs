@@ -181,6 +181,7 @@ namespace SoldeVex.PriveBex.Tests
         {
             Clear("LM2");
             SaveLoan("LM2", "", ActionSave.INSERT, false, Detail("LM2", "", 1), Detail("LM2", "", 1, 2));
+            Run("UPDATE PHRPA0035 SET CreateDate = '20250101000000' WHERE EmployeeID = 'LM2'");
 
             List<Dictionary<string, object>> balance = Detail("LM2", "1", 1, 3);
             balance[0]["Amount"] = 5m;
@@ -191,6 +192,7 @@ namespace SoldeVex.PriveBex.Tests
             SolreraMessage refused = SaveLoan("LM2", "", ActionSave.INSERT, false, wrong, Detail("LM2", "", 1));
 
             Assert.Equal(new List<int> { 11, 13 }, StoredIds("PHRPA0035", "LM2"));
+            Assert.Equal("20250101000000", Stored("PHRPA0035", "LM2")[0]["CreateDate"]);
             Assert.Equal(new List<int> { 11 }, StoredIds("PHRPA0033", "LM2"));
             Assert.Null(simulated.text);
             Assert.Contains("is after", refused.text);

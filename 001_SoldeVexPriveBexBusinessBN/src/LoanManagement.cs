@@ -298,10 +298,11 @@ namespace SoldeVex.PriveBex.Business.BN
                     List<WhereClause> wheres2 = new List<WhereClause>();
                     wheres2.Add(new WhereClause() { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = EmployeeID.ToString() });
                     wheres2.Add(new WhereClause() { FieldName = "HeaderSequence", Operator = WhereClauseOperator.Equal, TargetValue = HeaderSeq.ToString() });
-                    // seq holds the Sequence of the last row in detail after the loop, so this
-                    // selects stored rows whose Sequence differs from that one value.
+                    // seq holds the Sequence of the last row in detail after the loop. Of the
+                    // stored rows, only those whose Sequence no incoming row carries are kept here.
                     wheres2.Add(new WhereClause() { FieldName = "Sequence", Operator = WhereClauseOperator.NotEqual, TargetValue = seq.ToString() });
-                    IEnumerable<Dictionary<String, Object>> CheckDetail2 = db.GetData(tableName, wheres2);
+                    IEnumerable<Dictionary<String, Object>> CheckDetail2 = db.GetData(tableName, wheres2)
+                        .Where(x => !detail.Any(d => d["Sequence"].ToString() == x["Sequence"].ToString())).ToList();
 
                     // Stored rows are removed one at a time before the incoming rows are updated,
                     // and only when at least one incoming row matched a stored Sequence. If every
@@ -349,8 +350,8 @@ namespace SoldeVex.PriveBex.Business.BN
                             }
                         }
 
-                        // Matched rows are written with UPDATE after the deletes above, so a row
-                        // removed there cannot overwrite these.
+                        // Matched rows, which the deletes above leave stored, are written with
+                        // UPDATE.
                         foreach (Dictionary<String, Object> arr in update)
                         {
                             Dictionary<String, Object> data2 = arr as Dictionary<String, Object>;
