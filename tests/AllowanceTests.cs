@@ -115,13 +115,16 @@ namespace SoldeVex.PriveBex.Tests
             SolreraMessage added = SaveMaster(ActionSave.Add, header, new List<Dictionary<string, object>> { Allowance("PM1", "FIX", 100m), Allowance("PM1", "WAGE", 200m) });
             List<Dictionary<string, object>> kept = Stored("PHRPA0041", "PM1").Skip(1).ToList();
             kept[0]["Plafond"] = 250m;
+            kept.Add(Allowance("PM1", "FIX", 300m));
+            kept[1]["Sequence"] = 4;
             SolreraMessage edited = SaveMaster(ActionSave.Edit, Stored("PHRPA0040", "PM1"), kept);
 
             Assert.Null(added.text);
             Assert.Null(edited.text);
             Assert.Equal(1, Stored("PHRPA0040", "PM1").Single()["HeaderSequence"]);
-            Dictionary<string, object> row = Stored("PHRPA0041", "PM1").Single();
-            Assert.Equal((3, "WAGE", 250m), (row["Sequence"], row["TreatmentType"], row["Plafond"]));
+            List<Dictionary<string, object>> rows = Stored("PHRPA0041", "PM1");
+            Assert.Equal(new[] { 3, 4 }, rows.Select(r => (int)r["Sequence"]));
+            Assert.Equal(("WAGE", 250m), (rows[0]["TreatmentType"], rows[0]["Plafond"]));
         }
 
         [Fact]

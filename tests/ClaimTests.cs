@@ -112,11 +112,11 @@ namespace SoldeVex.PriveBex.Tests
             Save(ActionSave.Add, Claim("CS4", "", "01", 300m), Line("CS4", "", 1, "DOC", 300m), Line("CS4", "", 2, "DOC", 200m));
             Assert.Equal(500m, Remain("CS4"));
 
-            Save(ActionSave.Edit, Claim("CS4", "1", "01", 300m), Line("CS4", "1", 1, "DOC", 300m));
+            Save(ActionSave.Edit, Claim("CS4", "1", "01", 300m), Line("CS4", "1", 1, "DOC", 300m), Line("CS4", "", 3, "DOC", 100m));
             Save(ActionSave.Add, Claim("CS5", "", "05", 300m), Line("CS5", "", 1, "DOC", 300m));
 
-            Assert.Single(Stored("PHRPA0043", "CS4"));
-            Assert.Equal(700m, Remain("CS4"));
+            Assert.Equal(new[] { 1, 3 }, Stored("PHRPA0043", "CS4").Select(l => (int)l["Sequence"]));
+            Assert.Equal(600m, Remain("CS4"));
             Assert.Equal(1000m, Remain("CS5"));
         }
 
@@ -231,6 +231,11 @@ namespace SoldeVex.PriveBex.Tests
 
             Dictionary<string, object> allowance = Stored("PHRPA0041", "CT1").Single();
             Assert.Equal((400m, 600m), (allowance["PlafondRemain"], allowance["PlafondUsed"]));
+            new Medical().SaveDetailClaim2(DatabaseFactory.Create(), "1", Claim("CT1", "1", "01", 400m),
+                new List<Dictionary<string, object>> { Stored("PHRPA0043", "CT1")[0], Line("CT1", "", 3, "DOC", 100m) }, UserData.GetByToken(Token), ref message);
+
+            Assert.Equal(new[] { 1, 3 }, Stored("PHRPA0043", "CT1").Select(l => (int)l["Sequence"]));
+            Assert.Equal(500m, Stored("PHRPA0041", "CT1").Single()["PlafondRemain"]);
         }
 
         static SolreraResult CheckFrequency(string id)

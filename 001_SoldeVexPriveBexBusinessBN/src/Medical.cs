@@ -723,10 +723,10 @@ namespace SoldeVex.PriveBex.Business.BN
                         }
                     }
 
-                    // Stored lines missing from the request are treated as removed only when more
-                    // lines are stored than sent. A swap of one line for another with equal counts
-                    // removes nothing, and the allowance is not refunded.
-                    if (existingData.Count() > detail.Count())
+                    // Stored lines missing from the request are treated as removed: there are some
+                    // when more lines are stored than sent lines match them. A swap of one line
+                    // for another removes the old one, and the allowance is refunded below.
+                    if (existingData.Count() > detail.Count() - addDetail.Count())
                     {
                         foreach (var i in existingData)
                         {
@@ -1527,7 +1527,7 @@ namespace SoldeVex.PriveBex.Business.BN
                     }
 
                     //Check delete data
-                    if (data.Count() > detail.Count())
+                    if (data.Count() > detail.Count() - addDetail.Count())
                     {
                         foreach (var i in data)
                         {
@@ -3660,7 +3660,7 @@ namespace SoldeVex.PriveBex.Business.BN
                     }
                 }
 
-                if (existingData.Count() > detail.Count())
+                if (existingData.Count() > detail.Count() - addDetail.Count())
                 {
                     foreach (var i in existingData)
                     {
