@@ -17,10 +17,11 @@ namespace SoldeVex.PriveBex.Tests
             Run("DELETE FROM PHRBNMEDTREATTYP WHERE TreatmentType IN ('OUT', 'NOPL')");
             Run("INSERT INTO PHRBNMEDTREATTYP VALUES ('OUT', '20200101', '20991231', '1', 'MED'), ('NOPL', '20200101', '20991231', '1', 'MED')");
             Run("DELETE FROM PHRBNMEDTREATCOVER WHERE TreatmentType = 'OUT'");
-            // DOC has no limit; LAB pays 80% below 500 and 50% of 500 above; DENT once in 30 days.
+            // DOC has no limit; LAB pays 80% below 500 and 50% of 500 above; DENT once in 30 days; XRAY only for pay type OTHER.
             Run(@"INSERT INTO PHRBNMEDTREATCOVER VALUES ('OUT', '0001', 'DOC', '20200101', '20991231', '*', '*', '*', '*', '*', 0, 100, 100, 0, 0),
                 ('OUT', '0001', 'LAB', '20200101', '20991231', '*', '*', '*', '*', '*', 500, 80, 50, 0, 0),
-                ('OUT', '0001', 'DENT', '20200101', '20991231', '*', '*', '*', '*', '*', 1000, 100, 100, 1, 30)");
+                ('OUT', '0001', 'DENT', '20200101', '20991231', '*', '*', '*', '*', '*', 1000, 100, 100, 1, 30),
+                ('OUT', '0001', 'XRAY', '20200101', '20991231', '*', 'OTHER', '*', '*', '*', 0, 100, 100, 0, 0)");
             Run("DELETE FROM PCMEPGENPARAM WHERE Parameter = 'PHRBNMED_CLAIM_REJECT'");
             Run("INSERT INTO PCMEPGENPARAM VALUES ('PHRBNMED_CLAIM_REJECT', '05,06')");
             Run("DELETE FROM PHRBNMEDCOSTYP WHERE CostType IN ('DOC', 'LAB', 'DENT')");
@@ -198,6 +199,19 @@ namespace SoldeVex.PriveBex.Tests
             new Medical().CalculateClaim("CC1", "OUT", "0001", "20260310", "20260310", lines);
 
             Assert.Equal(new List<decimal> { 300, 320, 250, 130 }, lines.Select(l => (decimal)l["CoverageByCompany"]));
+        }
+
+        [Fact]
+        public void C8_ALineWithNoRuleForThePayrollGetsNothingAndABlankAmountIsReported()
+        {
+            Employee("CC3");
+            List<Dictionary<string, object>> lines = new List<Dictionary<string, object>> { Line("CC3", "", 1, "XRAY", 100m), Line("CC3", "", 2, "DOC", 200m) };
+            lines.ForEach(l => l["CoverageByCompany"] = 9m);
+
+            new Medical().CalculateClaim("CC3", "OUT", "0001", "20260310", "20260310", lines);
+            Assert.Equal(new List<decimal> { 0, 200 }, lines.Select(l => System.Convert.ToDecimal(l["CoverageByCompany"])));
+            lines[1]["TotalAmount"] = "";
+            Assert.Throws<System.Exception>(() => new Medical().CalculateClaim("CC3", "OUT", "0001", "20260310", "20260310", lines));
         }
 
         [Fact]

@@ -3206,7 +3206,7 @@ namespace SoldeVex.PriveBex.Business.BN
 
                     string vCostType = item2["CostType"].ToString();
                     // TotalAmount must parse as a decimal. A blank or non-numeric value throws,
-                    // and the catch stops the loop.
+                    // and the catch passes the error on to the caller.
                     decimal vCostBySelf = decimal.Parse(item2["TotalAmount"].ToString());
 
                     whereClauses.Clear();
@@ -3266,9 +3266,14 @@ namespace SoldeVex.PriveBex.Business.BN
                            vPayrollGrade ||
                            a["PayGrade"].ToString() == "*");
 
-                    // The payroll filters can remove every row here. FirstOrDefault then returns
-                    // null, the next line throws, and the catch ends the whole loop.
+                    // The payroll filters can remove every row here. The line then has no rule
+                    // either, and the company pays nothing for it.
                     Dictionary<string, object> item1 = data0.FirstOrDefault();
+                    if (item1 == null)
+                    {
+                        item2["CoverageByCompany"] = 0;
+                        continue;
+                    }
 
                     decimal vCostBySelfCalculate = decimal.Parse(item1["CovCompanyInLimit"].ToString());
                     decimal vCostByCompanyCalculate = decimal.Parse(item1["CovCompanyOverLimit"].ToString());
@@ -3526,8 +3531,9 @@ namespace SoldeVex.PriveBex.Business.BN
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
 
         } //CalculateClaim(string EmployeeID, string TreatmentType, string FamilyCategory, string StartDate, string EndDate, List<Dictionary<string, object>> Claim) 
