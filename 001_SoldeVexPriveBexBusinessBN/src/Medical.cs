@@ -388,6 +388,13 @@ namespace SoldeVex.PriveBex.Business.BN
 
                                 whereClauses.Add(new WhereClause
                                 {
+                                    FieldName = "EmployeeID",
+                                    Operator = WhereClauseOperator.Equal,
+                                    TargetValue = vEmployeeID
+                                });
+
+                                whereClauses.Add(new WhereClause
+                                {
                                     FieldName = "WageType",
                                     Operator = WhereClauseOperator.Equal,
                                     TargetValue = vWageTypeCoverage
@@ -409,9 +416,9 @@ namespace SoldeVex.PriveBex.Business.BN
 
                                 IEnumerable<Dictionary<string, object>> findData1 = db.GetData(tableName, whereClauses);
 
-                                // An existing entry for the same wage type and the same single-day
-                                // period is edited rather than added. This way a repeated save
-                                // does not post the amount twice.
+                                // An existing entry of this employee for the same wage type and the
+                                // same single-day period is edited rather than added. This way a
+                                // repeated save does not post the amount twice.
                                 ActionSave act = ActionSave.Add;
                                 if (findData1.Count() > 0)
                                 {
