@@ -4217,8 +4217,10 @@ namespace SoldeVex.PriveBex.Business.BN
 
             }
 
-            catch (Exception)
+            catch (Exception ex)
             {
+                result.success = false;
+                result.message = new SolreraMessage { type = MessageType.Error, text = ex.Message };
             }
 
         }
