@@ -71,7 +71,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C7_AllowancesComeFromFixedValuesAndWagesForEmployeeAndFamily()
+        public void CalculatePlafond_AllowancesComeFromFixedValuesAndWagesForEmployeeAndFamily()
         {
             Employee("PC1");
 
@@ -80,7 +80,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C7_NoPayrollOrNoActiveEmployeeGivesNoRows()
+        public void CalculatePlafond_NoPayrollOrNoActiveEmployeeGivesNoRows()
         {
             Employee("PC2", "02");
             Employee("PC3");
@@ -104,7 +104,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C4_SavePlafondMasterDataAddsAndEditKeepsTheRowsSent()
+        public void SavePlafondMasterData_AddsAndEditKeepsTheRowsSent()
         {
             Employee("PM1");
             List<Dictionary<string, object>> header = new List<Dictionary<string, object>>
@@ -128,7 +128,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C5_DeletePlafondMasterDataRemovesHeaderAndRows()
+        public void DeletePlafondMasterData_RemovesHeaderAndRows()
         {
             Employee("PM2");
             SaveMaster(ActionSave.Add, new List<Dictionary<string, object>> { Row("EmployeeID", "PM2", "HeaderSequence", "", "StartDate", "20260101", "EndDate", "20261231") },
@@ -144,7 +144,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C6_GetPlafondMedicalGivesTheAllowanceRowOfTheDate()
+        public void GetPlafondMedical_GivesTheAllowanceRowOfTheDate()
         {
             Employee("PM3");
             SaveMaster(ActionSave.Add, new List<Dictionary<string, object>> { Row("EmployeeID", "PM3", "HeaderSequence", "", "StartDate", "20260101", "EndDate", "20261231") },

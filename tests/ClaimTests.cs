@@ -72,7 +72,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C1_SaveClaimStoresItTakesTheAllowanceAndPostsToPayroll()
+        public void SaveClaim_StoresItTakesTheAllowanceAndPostsToPayroll()
         {
             Employee("CS1");
 
@@ -87,7 +87,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C1_RefusalsAndSimulationWriteNothing()
+        public void SaveClaim_RefusalsAndSimulationWriteNothing()
         {
             Employee("CS2");
             Employee("CS3");
@@ -106,7 +106,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C1_EditGivesBackDeletedLinesAndARejectedStatusRefundsTheClaim()
+        public void SaveClaim_EditGivesBackDeletedLinesAndARejectedStatusRefundsTheClaim()
         {
             Employee("CS4");
             Employee("CS5");
@@ -122,7 +122,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C1_EditThatChangesOnlyTheStatusLeavesTheAllowance()
+        public void SaveClaim_EditThatChangesOnlyTheStatusLeavesTheAllowance()
         {
             Employee("CS6");
             Save(ActionSave.Add, Claim("CS6", "", "01", 300m), Line("CS6", "", 1, "LAB", 300m));
@@ -140,7 +140,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C2_DeleteClaimRemovesItsRowsAndPostingAndGivesTheAllowanceBack()
+        public void DeleteClaim_RemovesItsRowsAndPostingAndGivesTheAllowanceBack()
         {
             Employee("CD1");
             Employee("CD2");
@@ -158,7 +158,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C2_DeleteRefusesPaidAndRejectedClaims()
+        public void DeleteClaim_RefusesPaidAndRejectedClaims()
         {
             Employee("CD3");
             Save(ActionSave.Add, Claim("CD3", "", "01", 300m), Line("CD3", "", 1, "DOC", 300m));
@@ -169,7 +169,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C3_MassUpdateResavesEachClaimUnderTheNewStatus()
+        public void MassUpdateClaimStatus_ResavesEachClaimUnderTheNewStatus()
         {
             Employee("CM1");
             Employee("CM2");
@@ -188,7 +188,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C8_CoverageFollowsTheLimitsAndTheRunningAllowance()
+        public void CalculateClaim_CoverageFollowsTheLimitsAndTheRunningAllowance()
         {
             Employee("CC1");
             List<Dictionary<string, object>> lines = new List<Dictionary<string, object>>
@@ -202,7 +202,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C8_ALineWithNoRuleForThePayrollGetsNothingAndABlankAmountIsReported()
+        public void CalculateClaim_ALineWithNoRuleForThePayrollGetsNothingAndABlankAmountIsReported()
         {
             Employee("CC3");
             List<Dictionary<string, object>> lines = new List<Dictionary<string, object>> { Line("CC3", "", 1, "XRAY", 100m), Line("CC3", "", 2, "DOC", 200m) };
@@ -215,7 +215,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C8_NoCoveragePastTheFrequencyLimitInThePeriodBefore()
+        public void CalculateClaim_NoCoveragePastTheFrequencyLimitInThePeriodBefore()
         {
             Employee("CC2");
             Save(ActionSave.Add, Claim("CC2", "", "01", 200m, "OUT", "20260301"), Line("CC2", "", 1, "DENT", 100m, "20260301"), Line("CC2", "", 2, "DENT", 100m, "20260301"));
@@ -231,7 +231,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C9_SaveDetailClaim2StoresTheLinesAndTakesTheirSumOnce()
+        public void SaveDetailClaim2_StoresTheLinesAndTakesTheirSumOnce()
         {
             Employee("CT1", 900m);
             Run("INSERT INTO PHRPA0042 (EmployeeID, HeaderSequence, StartDate, EndDate) VALUES ('CT1', 1, '20260310', '20260310')");
@@ -261,7 +261,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C10_LinesOverTheFrequencyAreNamedAndRejectedClaimsDoNotCount()
+        public void CekCostTypeFrequency_LinesOverTheFrequencyAreNamedAndRejectedClaimsDoNotCount()
         {
             Employee("CF1");
             Employee("CF2");
@@ -279,7 +279,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void C11_CheckRelatedMDNeedsAnAllowanceMasterOnTheDate()
+        public void CheckRelatedMD_NeedsAnAllowanceMasterOnTheDate()
         {
             Employee("CR1");
             UserData user = UserData.GetByToken(Token);

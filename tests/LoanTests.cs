@@ -26,11 +26,11 @@ namespace SoldeVex.PriveBex.Tests
 
         static SolreraResult Simulate(string loanType, List<Dictionary<string, object>> payments, List<Dictionary<string, object>> repayments)
         {
-            return HRLoan.Instance.LoanSimulation(Row("EmployeeID", "L1", "HeaderSequence", "1", "LoanType", loanType), payments, repayments);
+            return HRLoan.Instance.LoanSimulation(Row("EmployeeID", "LS1", "HeaderSequence", "1", "LoanType", loanType), payments, repayments);
         }
 
         [Fact]
-        public void L1_InstalmentScheduleRunsUntilTheBalanceIsPaid()
+        public void LoanSimulation_InstalmentScheduleRunsUntilTheBalanceIsPaid()
         {
             SolreraResult result = Simulate("T360", new List<Dictionary<string, object>> { Line("20260101", "20260131", 3000000m) },
                 new List<Dictionary<string, object>> { Line("20260101", "20261231", 1000000m) });
@@ -43,7 +43,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void L3_TenorIsPaymentsOverRepaymentAndZeroForNoNumber()
+        public void HitungTenor_TenorIsPaymentsOverRepaymentAndZeroForNoNumber()
         {
             List<Dictionary<string, object>> payments = new List<Dictionary<string, object>> { Row("Amount", 1000000m), Row("Amount", 500000m) };
 
@@ -52,7 +52,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void L1_RefusesMissingLinesAndUnknownLoanTypes()
+        public void LoanSimulation_RefusesMissingLinesAndUnknownLoanTypes()
         {
             List<Dictionary<string, object>> lines = new List<Dictionary<string, object>> { Line("20260101", "20260131", 1000m) };
 
@@ -66,7 +66,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void L1_ActualDaysCountTheMonthAndTypeTwentyTakesInterestFromTheInstalment()
+        public void LoanSimulation_ActualDaysCountTheMonthAndTypeTwentyTakesInterestFromTheInstalment()
         {
             SolreraResult actual = Simulate("T365", new List<Dictionary<string, object>> { Line("20260201", "20260228", 3650000m) },
                 new List<Dictionary<string, object>> { Line("20260201", "20261231", 3650000m, "10", 10m) });
@@ -80,7 +80,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void L1_LaterPaymentsRaiseTheBalanceAndALaterRepaymentGivesInterestOnlyMonths()
+        public void LoanSimulation_LaterPaymentsRaiseTheBalanceAndALaterRepaymentGivesInterestOnlyMonths()
         {
             SolreraResult extra = Simulate("T360",
                 new List<Dictionary<string, object>> { Line("20260101", "20260131", 1000000m), Line("20260301", "20260331", 1000000m) },
@@ -104,7 +104,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void L2_PayoffKeepsTheStoredScheduleAndRepaysTheLastBalance()
+        public void LoanSimulation_PayoffKeepsTheStoredScheduleAndRepaysTheLastBalance()
         {
             SeedStoredSchedule("LP1");
 
@@ -120,7 +120,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void L6_LastBalanceIsTheLastStoredRowBeforeThePayoffDate()
+        public void LoadDataSet_LastBalanceIsTheLastStoredRowBeforeThePayoffDate()
         {
             SeedStoredSchedule("LP2");
 
@@ -162,7 +162,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void L4_InsertNumbersEachNewLoanAndKeysItsDetailRows()
+        public void SaveLoanMaintenance_InsertNumbersEachNewLoanAndKeysItsDetailRows()
         {
             Clear("LM1");
 
@@ -177,7 +177,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void L4_UpdateLeavesTheRowsSentAndSimulateOrAnErrorWritesNothing()
+        public void SaveLoanMaintenance_UpdateLeavesTheRowsSentAndSimulateOrAnErrorWritesNothing()
         {
             Clear("LM2");
             SaveLoan("LM2", "", ActionSave.INSERT, false, Detail("LM2", "", 1), Detail("LM2", "", 1, 2));
@@ -200,7 +200,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void L4_DetailSaveOnItsOwnRemovesStoredRowsLeftOut()
+        public void CRUDLoanPayment_DetailSaveOnItsOwnRemovesStoredRowsLeftOut()
         {
             Clear("LM3");
             SaveLoan("LM3", "", ActionSave.INSERT, false, Detail("LM3", "", 1, 2), Detail("LM3", "", 1));
@@ -213,7 +213,7 @@ namespace SoldeVex.PriveBex.Tests
         }
 
         [Fact]
-        public void L5_DeleteLoanRemovesTheHeaderAndAllItsRows()
+        public void DeleteLoan_RemovesTheHeaderAndAllItsRows()
         {
             Clear("LM4");
             SaveLoan("LM4", "", ActionSave.INSERT, false, Detail("LM4", "", 1), Detail("LM4", "", 1, 2));
