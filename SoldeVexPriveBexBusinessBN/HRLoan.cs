@@ -104,7 +104,7 @@ namespace SoldeVex.PriveBex.Business.BN
                     DbAccess dbAccess = new DbAccess(raCfg.DatabaseType, raCfg.Server, raCfg.Database, raCfg.User, raCfg.Password);
                     String StrSql = String.Format("EXEC PDSLOANLASTBALANCEPELUNASAN '" + SqlQuote(DataLoanHeader["EmployeeID"].ToString()) + "', '" + SqlQuote(DataPeleunasan.FirstOrDefault()["StartDate"].ToString()) + "', '" + SqlQuote(DataLoanHeader["HeaderSequence"].ToString()) + "', '" + SqlQuote(DataLoanHeader["LoanType"].ToString()) + "' ");
                     sbSql.Append(StrSql);
-                    Data = (List<Dictionary<string, object>>)dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, sbSql.ToString(), ref strSql);
+                    Data = dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, sbSql.ToString(), ref strSql);
 
                     List<Dictionary<string, object>> Result = new List<Dictionary<string, object>>();
                     dbParameterValues = new DbParameter[0];
@@ -117,7 +117,7 @@ namespace SoldeVex.PriveBex.Business.BN
                     dbAccess = new DbAccess(raCfg.DatabaseType, raCfg.Server, raCfg.Database, raCfg.User, raCfg.Password);
                     StrSql = String.Format("EXEC CBWSLOANSIMULATEPELUNASAN '" + SqlQuote(DataLoanHeader["EmployeeID"].ToString()) + "', '" + SqlQuote(DataLoanHeader["HeaderSequence"].ToString()) + "', '" + SqlQuote(Data.FirstOrDefault()["LastTenor"].ToString()) + "', '" + SqlQuote(Data.FirstOrDefault()["LastBalance"].ToString()) + "' ");
                     sbSql.Append(StrSql);
-                    Result = (List<Dictionary<string, object>>)dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, sbSql.ToString(), ref strSql);
+                    Result = dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, sbSql.ToString(), ref strSql);
                     foreach (Dictionary<string, object> item in Result)
                     {
                         dataResult.Add(item);

@@ -28,7 +28,7 @@ namespace SoldeVex.PriveBex.Business.BN
 
             try
             {
-               ((db as DatabaseBase).Database as DbInstance).BeginTransaction();
+               (db as DatabaseBase).Database.BeginTransaction();
                UserData userData = UserData.GetByToken(Token);
                // Only the first header row supplies EmployeeID. An empty Header gives null, and
                // the indexer then throws, which rolls the save back.
@@ -40,11 +40,11 @@ namespace SoldeVex.PriveBex.Business.BN
 
                 if (simulate)
                 {
-                    ((db as DatabaseBase).Database as DbInstance).RollBackTransaction();
+                    (db as DatabaseBase).Database.RollBackTransaction();
                 }
                 else
                 {
-                    ((db as DatabaseBase).Database as DbInstance).CommitTransaction();
+                    (db as DatabaseBase).Database.CommitTransaction();
                 }
 
             }
@@ -52,11 +52,11 @@ namespace SoldeVex.PriveBex.Business.BN
             {
                 errorMessage.type = MessageType.ERROR;
                 errorMessage.text = ex.Message;
-                ((db as DatabaseBase).Database as DbInstance).RollBackTransaction();
+                (db as DatabaseBase).Database.RollBackTransaction();
             }
             finally
             {
-                ((db as DatabaseBase).Database as DbInstance).CloseTransaction();
+                (db as DatabaseBase).Database.CloseTransaction();
             }
         }
         /// <summary>
@@ -68,7 +68,7 @@ namespace SoldeVex.PriveBex.Business.BN
             (db as DatabaseBase).EnableTransaction = true;
             try
             {
-                ((db as DatabaseBase).Database as DbInstance).BeginTransaction();
+                (db as DatabaseBase).Database.BeginTransaction();
                 UserData userData = UserData.GetByToken(Token);
                 var dataHeader = Header.FirstOrDefault();
                 DeleteHeader(db, Header, userData, Token, ref errorMessage);
@@ -77,11 +77,11 @@ namespace SoldeVex.PriveBex.Business.BN
                 DeleteDetail(db, dataHeader["EmployeeID"].ToString(), dataHeader["HeaderSequence"].ToString());
                 if (simulate)
                 {
-                    ((db as DatabaseBase).Database as DbInstance).RollBackTransaction();
+                    (db as DatabaseBase).Database.RollBackTransaction();
                 }
                 else
                 {
-                    ((db as DatabaseBase).Database as DbInstance).CommitTransaction();
+                    (db as DatabaseBase).Database.CommitTransaction();
                 }
 
             }
@@ -89,11 +89,11 @@ namespace SoldeVex.PriveBex.Business.BN
             {
                 errorMessage.type = MessageType.ERROR;
                 errorMessage.text = ex.Message;
-                ((db as DatabaseBase).Database as DbInstance).RollBackTransaction();
+                (db as DatabaseBase).Database.RollBackTransaction();
             }
             finally
             {
-                ((db as DatabaseBase).Database as DbInstance).CloseTransaction();
+                (db as DatabaseBase).Database.CloseTransaction();
             }
         }
         /// <summary>
@@ -217,9 +217,8 @@ namespace SoldeVex.PriveBex.Business.BN
                    // example, a stored maximum of 4 gives 5, and no stored header gives 0 + 1 = 1.
                    // Int32.Parse throws if the stored value is not an integer.
                    HeaderSequence = (Int32.Parse(maxHeaderSeq) + 1).ToString();
-                    foreach (Dictionary<String, Object> rows in data)
+                    foreach (Dictionary<String, Object> row in data)
                     {
-                        Dictionary<String, Object> row = rows as Dictionary<String, Object>;
                         // Rows without a HeaderSequence key are saved without the new number.
                         if (row.ContainsKey("HeaderSequence"))
                         {
@@ -232,9 +231,8 @@ namespace SoldeVex.PriveBex.Business.BN
                     // On update or delete, the last row that carries HeaderSequence decides the
                     // value returned. If no row carries it, the value left from an earlier call on
                     // this instance is returned.
-                    foreach (Dictionary<String, Object> rows in data)
+                    foreach (Dictionary<String, Object> row in data)
                     {
-                        Dictionary<String, Object> row = rows as Dictionary<String, Object>;
                         if (row.ContainsKey("HeaderSequence"))
                         {
                             HeaderSequence = row["HeaderSequence"].ToString();
@@ -311,9 +309,8 @@ namespace SoldeVex.PriveBex.Business.BN
                     {
                         if (tableName == "PHRPA0035")
                         {
-                            foreach (Dictionary<String, Object> arr in CheckDetail2)
+                            foreach (Dictionary<String, Object> data in CheckDetail2)
                             {
-                                Dictionary<String, Object> data = arr as Dictionary<String, Object>;
                                 List<Dictionary<String, Object>> newList = new List<Dictionary<String, Object>>();
                                 newList.Add(data);
 
@@ -326,9 +323,8 @@ namespace SoldeVex.PriveBex.Business.BN
 
                         if (tableName == "PHRPA0034")
                         {
-                            foreach (Dictionary<String, Object> arr in CheckDetail2)
+                            foreach (Dictionary<String, Object> data in CheckDetail2)
                             {
-                                Dictionary<String, Object> data = arr as Dictionary<String, Object>;
                                 List<Dictionary<String, Object>> newList = new List<Dictionary<String, Object>>();
                                 newList.Add(data);
 
@@ -339,9 +335,8 @@ namespace SoldeVex.PriveBex.Business.BN
 
                         if (tableName == "PHRPA0033")
                         {
-                            foreach (Dictionary<String, Object> arr in CheckDetail2)
+                            foreach (Dictionary<String, Object> data in CheckDetail2)
                             {
-                                Dictionary<String, Object> data = arr as Dictionary<String, Object>;
                                 List<Dictionary<String, Object>> newList = new List<Dictionary<String, Object>>();
                                 newList.Add(data);
 
@@ -352,9 +347,8 @@ namespace SoldeVex.PriveBex.Business.BN
 
                         // Matched rows, which the deletes above leave stored, are written with
                         // UPDATE.
-                        foreach (Dictionary<String, Object> arr in update)
+                        foreach (Dictionary<String, Object> data2 in update)
                         {
-                            Dictionary<String, Object> data2 = arr as Dictionary<String, Object>;
                             List<Dictionary<String, Object>> newList2 = new List<Dictionary<String, Object>>();
                             newList2.Add(data2);
 
@@ -365,10 +359,9 @@ namespace SoldeVex.PriveBex.Business.BN
 
                     if (insert.Count() > 0)
                     {
-                        foreach (Dictionary<String, Object> arr in insert)
+                        foreach (Dictionary<String, Object> data2 in insert)
                         {
 
-                            Dictionary<String, Object> data2 = arr as Dictionary<String, Object>;
                             List<Dictionary<String, Object>> newList2 = new List<Dictionary<String, Object>>();
 
                             // New rows are forced onto the caller's employee and header sequence,
@@ -432,7 +425,7 @@ namespace SoldeVex.PriveBex.Business.BN
             IEnumerable<Dictionary<String, Object>> checkseq = db.GetData("PHRPA0032", columns, wheres);
             if (checkseq.Count() > 0)
             {
-                Dictionary<String, Object> arr = checkseq.ElementAt(0) as Dictionary<String, Object>;
+                Dictionary<String, Object> arr = checkseq.ElementAt(0);
                 if (!String.IsNullOrWhiteSpace(arr["Seq"].ToString()))
                 {
                     seq = arr["Seq"].ToString();

@@ -469,9 +469,8 @@ namespace SoldeVex.PriveBex.Business.BN
                             string tempMaxSequence = GetMaxHeaderSequence(db, tableNameMR, _data["EmployeeID"].ToString());
                             HeaderSequence = (int.Parse(tempMaxSequence) + 1).ToString();
 
-                            foreach (var item in data)
+                            foreach (var mod in data)
                             {
-                                Dictionary<string, object> mod = item as Dictionary<string, object>;
                                 if (mod.ContainsKey("HeaderSequence"))
                                     mod["HeaderSequence"] = HeaderSequence;
                             }
@@ -483,9 +482,8 @@ namespace SoldeVex.PriveBex.Business.BN
 
                             // On edit, the sequence comes from the incoming header. The last row
                             // carrying the key wins.
-                            foreach (var item in data)
+                            foreach (var mod in data)
                             {
-                                Dictionary<string, object> mod = item as Dictionary<string, object>;
                                 if (mod.ContainsKey("HeaderSequence"))
                                     HeaderSequence = mod["HeaderSequence"].ToString();
 
@@ -1402,9 +1400,8 @@ namespace SoldeVex.PriveBex.Business.BN
                     string tempMaxSequence = GetMaxHeaderSequence(db, tableName, _data["EmployeeID"].ToString());
                     HeaderSequence = (int.Parse(tempMaxSequence) + 1).ToString();
 
-                    foreach (var item in data)
+                    foreach (var mod in data)
                     {
-                        Dictionary<string, object> mod = item as Dictionary<string, object>;
                         if (mod.ContainsKey("HeaderSequence"))
                             mod["HeaderSequence"] = HeaderSequence;
                     }
@@ -1413,9 +1410,8 @@ namespace SoldeVex.PriveBex.Business.BN
                 }
                 else
                 {
-                    foreach (var item in data)
+                    foreach (var mod in data)
                     {
-                        Dictionary<string, object> mod = item as Dictionary<string, object>;
                         if (mod.ContainsKey("HeaderSequence"))
                             HeaderSequence = mod["HeaderSequence"].ToString();
 
@@ -1499,9 +1495,8 @@ namespace SoldeVex.PriveBex.Business.BN
 
                     //Check Insert for new One
                     int seqnya = detail.Count();
-                    foreach (var item in detail)
+                    foreach (var dtl in detail)
                     {
-                        Dictionary<string, object> dtl = item as Dictionary<string, object>;
                         if (string.IsNullOrEmpty(Convert.ToString(dtl["Sequence"])))
                         {
                             // Blank sequences are numbered upward from the number of incoming
@@ -1515,10 +1510,9 @@ namespace SoldeVex.PriveBex.Business.BN
                         seqnya++;
                     }
 
-                    foreach (var item in detail)
+                    foreach (var dtl in detail)
                     {
 
-                        Dictionary<string, object> dtl = item as Dictionary<string, object>;
 
                         string tsequence = dtl["Sequence"].ToString();
 
@@ -1576,9 +1570,8 @@ namespace SoldeVex.PriveBex.Business.BN
                         if (DataTable.NewDataRows != null)
                             DataTable.NewDataRows.Clear();
 
-                        foreach (var item in updateData)
+                        foreach (var mod in updateData)
                         {
-                            Dictionary<string, object> mod = item as Dictionary<string, object>;
                             if (mod.ContainsKey("ChangeBy"))
                             {
                                 mod["ChangeBy"] = user.UserName;
@@ -1603,9 +1596,8 @@ namespace SoldeVex.PriveBex.Business.BN
                             DataTable.UpdateDataRows.Clear();
                         if (DataTable.NewDataRows != null)
                             DataTable.NewDataRows.Clear();
-                        foreach (var item in addDetail)
+                        foreach (var mod in addDetail)
                         {
-                            Dictionary<string, object> mod = item as Dictionary<string, object>;
                             if (mod.ContainsKey("EmployeeID"))
                             {
                                 mod["EmployeeID"] = EmployeeID;
