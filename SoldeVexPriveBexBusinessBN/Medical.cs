@@ -2424,11 +2424,10 @@ namespace SoldeVex.PriveBex.Business.BN
                     var tempData010 = data0.Where(a => a["MedicalFamily"].ToString() == "0001");
                     if (tempData010.Count() > 0)
                     {
-                        foreach (var items in tempData010)
+                        foreach (var item in tempData010)
                         {
                             #region Data
 
-                            Dictionary<string, object> item = items;
                             string vTreatmentType = item["TreatmentType"].ToString();
                             // PlafondCalculationType "1" means a fixed amount. Example: FixedValue
                             // 500,000 and Number 2 give 1,000,000. Any other type is derived from
@@ -2502,9 +2501,8 @@ namespace SoldeVex.PriveBex.Business.BN
                                     }
                                     else
                                     {
-                                        foreach (var constraint in iData)
+                                        foreach (var i in iData)
                                         {
-                                            Dictionary<string, object> i = constraint;
                                             string vWageType = i["WageType"].ToString();
 
                                             //Check wagetype history
@@ -2780,11 +2778,10 @@ namespace SoldeVex.PriveBex.Business.BN
 
                             if (tempData.Count() > 0)
                             {
-                                foreach (var items in tempData)
+                                foreach (var item in tempData)
                                 {
                                     #region declaration
 
-                                    Dictionary<string, object> item = items;
                                     string vTreatmentType = item["TreatmentType"].ToString();
                                     bool isFixValue = item["PlafondCalculationType"].ToString() == "1" ? true : false;
 
@@ -2848,9 +2845,8 @@ namespace SoldeVex.PriveBex.Business.BN
                                             }
                                             else
                                             {
-                                                foreach (var constraint in iData)
+                                                foreach (var i in iData)
                                                 {
-                                                    Dictionary<string, object> i = constraint;
                                                     string vWageType = i["WageType"].ToString();
 
                                                     //Check wagetype history
@@ -3327,9 +3323,8 @@ namespace SoldeVex.PriveBex.Business.BN
                             });
                             IEnumerable<Dictionary<string, object>> data00 = db.GetData("PHRPA0042", whereClauses);
 
-                            foreach (var h in data00)
+                            foreach (var items in data00)
                             {
-                                Dictionary<string, object> items = h;
                                 whereClauses.Clear();
                                 whereClauses.Add(new WhereClause
                                 {
@@ -3382,9 +3377,8 @@ namespace SoldeVex.PriveBex.Business.BN
                             });
                             IEnumerable<Dictionary<string, object>> data00 = db.GetData("PHRPA0042", whereClauses);
 
-                            foreach (var h in data00)
+                            foreach (var items in data00)
                             {
-                                Dictionary<string, object> items = h;
                                 whereClauses.Clear();
                                 whereClauses.Add(new WhereClause
                                 {
@@ -3721,16 +3715,14 @@ namespace SoldeVex.PriveBex.Business.BN
 
                         #region update
 
-                        Dictionary<string, object> _data = item1;
-
-                        if (_data.ContainsKey("ChangeBy"))
+                        if (item1.ContainsKey("ChangeBy"))
                         {
-                            _data["ChangeBy"] = user.UserName;
+                            item1["ChangeBy"] = user.UserName;
                         }
 
-                        if (_data.ContainsKey("ChangeDate"))
+                        if (item1.ContainsKey("ChangeDate"))
                         {
-                            _data["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
+                            item1["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                         }
 
                         #endregion update
@@ -3738,8 +3730,8 @@ namespace SoldeVex.PriveBex.Business.BN
                         #region delete status true
 
                         decimal vCostBySelf =
-                            _data.Where(a => a.Key == "CoverageByCompany").Count() > 0
-                                    ? decimal.Parse(_data["CoverageByCompany"].ToString())
+                            item1.Where(a => a.Key == "CoverageByCompany").Count() > 0
+                                    ? decimal.Parse(item1["CoverageByCompany"].ToString())
                                     : 0;
 
                         query1 =
@@ -3770,10 +3762,8 @@ namespace SoldeVex.PriveBex.Business.BN
                         DataTable.NewDataRows.Clear();
 
                     #region addData
-                    foreach (var item1 in addDetail)
+                    foreach (var _data in addDetail)
                     {
-                        Dictionary<string, object> _data = item1;
-
                         if (_data.ContainsKey("EmployeeID"))
                         {
                             _data["EmployeeID"] = headerEntity["EmployeeID"].ToString();
@@ -3931,9 +3921,8 @@ namespace SoldeVex.PriveBex.Business.BN
                     var data = db.GetDataDictionaryByQuery(tempQuery, ref message);
                     if (data.Count() > 0)
                     {
-                        foreach (var items in data)
+                        foreach (var itemData in data)
                         {
-                            Dictionary<string, object> itemData = items;
                             int vTransactionFrequency = 0;
                             if (itemData["TransactionFrequency"].ToString() != "")
                                 vTransactionFrequency = int.Parse(itemData["TransactionFrequency"].ToString());
@@ -4045,9 +4034,8 @@ namespace SoldeVex.PriveBex.Business.BN
                                 {
                                     string newDat = "";
                                     int HeadCount = 0;
-                                    foreach (var head in Detail)
+                                    foreach (var _data2 in Detail)
                                     {
-                                        Dictionary<string, object> _data2 = head;
                                         if (HeadCount == 0)
                                         {
 
@@ -4074,9 +4062,8 @@ namespace SoldeVex.PriveBex.Business.BN
                                 {
                                     string newDat = "";
                                     int HeadCount = 0;
-                                    foreach (var head in Header)
+                                    foreach (var _data2 in Header)
                                     {
-                                        Dictionary<string, object> _data2 = head;
                                         if (HeadCount == 0)
                                         {
 
@@ -4106,10 +4093,8 @@ namespace SoldeVex.PriveBex.Business.BN
                                 // so editing a saved claim does not refuse its own lines.
                                 if (Action == "0")
                                 {
-                                    foreach (var item2 in needle)
+                                    foreach (var item1 in needle)
                                     {
-                                        Dictionary<string, object> item1 = item2;
-
                                         // Example: a frequency of 2 with one prior use allows the
                                         // first matching line and refuses the second.
                                         if (DTlCount < vTransactionFrequency)
@@ -4134,10 +4119,8 @@ namespace SoldeVex.PriveBex.Business.BN
                                 else
                                 {
 
-                                    foreach (var item2 in needle)
+                                    foreach (var item1 in needle)
                                     {
-                                        Dictionary<string, object> item1 = item2;
-
                                         var cekdata = item1["HeaderSequence"].ToString();
 
                                         if (cekdata == "")
@@ -4174,9 +4157,8 @@ namespace SoldeVex.PriveBex.Business.BN
                             {
                                 var needle2 = DataCostType.AsParallel().Where(x => x["CostType"].ToString() == itemData["CostType"].ToString()).Select(x => x);
 
-                                foreach (var item2 in needle2)
+                                foreach (var item1 in needle2)
                                 {
-                                    Dictionary<string, object> item1 = item2;
                                     result2.Add(item1);
                                 }
 
