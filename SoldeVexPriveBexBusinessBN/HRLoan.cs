@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Configuration;
 using SoldeVex.PriveBex.Core.Security;
 using SoldeVex.PriveBex.Core.Util;
@@ -96,28 +95,24 @@ namespace SoldeVex.PriveBex.Business.BN
                     string strSql = string.Empty;
                     DbParameter[] dbParameterValues = new DbParameter[0];
                     DbParameter[] dbParameterReturns = new DbParameter[0];
-                    StringBuilder sbSql = new StringBuilder();
 
 #pragma warning disable CS0618 // Type or member is obsolete
                     var raCfg = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
 
                     DbAccess dbAccess = new DbAccess(raCfg.DatabaseType, raCfg.Server, raCfg.Database, raCfg.User, raCfg.Password);
                     String StrSql = String.Format("EXEC PDSLOANLASTBALANCEPELUNASAN '" + SqlQuote(DataLoanHeader["EmployeeID"].ToString()) + "', '" + SqlQuote(DataPeleunasan.FirstOrDefault()["StartDate"].ToString()) + "', '" + SqlQuote(DataLoanHeader["HeaderSequence"].ToString()) + "', '" + SqlQuote(DataLoanHeader["LoanType"].ToString()) + "' ");
-                    sbSql.Append(StrSql);
-                    Data = dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, sbSql.ToString(), ref strSql);
+                    Data = dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, StrSql, ref strSql);
 
                     List<Dictionary<string, object>> Result = new List<Dictionary<string, object>>();
                     dbParameterValues = new DbParameter[0];
                     dbParameterReturns = new DbParameter[0];
-                    sbSql = new StringBuilder();
 
 #pragma warning disable CS0618 // Type or member is obsolete
                     raCfg = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
 
                     dbAccess = new DbAccess(raCfg.DatabaseType, raCfg.Server, raCfg.Database, raCfg.User, raCfg.Password);
                     StrSql = String.Format("EXEC CBWSLOANSIMULATEPELUNASAN '" + SqlQuote(DataLoanHeader["EmployeeID"].ToString()) + "', '" + SqlQuote(DataLoanHeader["HeaderSequence"].ToString()) + "', '" + SqlQuote(Data.FirstOrDefault()["LastTenor"].ToString()) + "', '" + SqlQuote(Data.FirstOrDefault()["LastBalance"].ToString()) + "' ");
-                    sbSql.Append(StrSql);
-                    Result = dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, sbSql.ToString(), ref strSql);
+                    Result = dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, StrSql, ref strSql);
                     foreach (Dictionary<string, object> item in Result)
                     {
                         dataResult.Add(item);

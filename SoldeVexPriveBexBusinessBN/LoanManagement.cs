@@ -23,7 +23,6 @@ namespace SoldeVex.PriveBex.Business.BN
         /// </summary>
         public void SaveLoanMaintenance(IDatabase db,IEnumerable<Dictionary<String, Object>> Header, IEnumerable<Dictionary<String, Object>> Payment, IEnumerable<Dictionary<String, Object>> Regular, IEnumerable<Dictionary<String, Object>> Balance, ActionSave action, Boolean forceAction, Boolean simulate, String Token, ref SolreraMessage errorMessage)
         {
-            SolreraResult solreraResult = new SolreraResult();
             (db as DatabaseBase).EnableTransaction = true;
 
             try
@@ -110,8 +109,6 @@ namespace SoldeVex.PriveBex.Business.BN
                 List<TableStructure> tableStructures = dt.FieldStructure = db.GetTableStructure(tablename).ToList();
                 List<TableKey> tableKeys = db.GetTableKey(tablename).ToList();
 
-                var dataHeader = data.FirstOrDefault();
-
                 InsertData.SetDataEntityTimeConstraint(db, dt, tablename, "StartDate", "EndDate", tableKeys, tableStructures,
                 data, ActionSave.DELETE, user, Token, false, false, ref errorMessage);
             }
@@ -144,8 +141,7 @@ namespace SoldeVex.PriveBex.Business.BN
                 if (CheckDetail.Count() > 0)
                 {
                     SolreraDataTable dt = new SolreraDataTable(db, tablename);
-                    List<TableStructure> tableStructures = dt.FieldStructure = db.GetTableStructure(tablename).ToList();
-                    List<TableKey> tableKeys = db.GetTableKey(tablename).ToList();
+                    dt.FieldStructure = db.GetTableStructure(tablename).ToList();
                     // A new table object is built for each table, so this clear only guards
                     // against leftover rows before the fresh list is assigned.
                     if (dt.DeleteDataRows != null)
@@ -163,8 +159,7 @@ namespace SoldeVex.PriveBex.Business.BN
                 if (CheckDetail2.Count() > 0)
                 {
                     SolreraDataTable dt = new SolreraDataTable(db, tablename);
-                    List<TableStructure> tableStructures = dt.FieldStructure = db.GetTableStructure(tablename).ToList();
-                    List<TableKey> tableKeys = db.GetTableKey(tablename).ToList();
+                    dt.FieldStructure = db.GetTableStructure(tablename).ToList();
                     if (dt.DeleteDataRows != null)
                     {
                         dt.DeleteDataRows.Clear();
@@ -178,8 +173,7 @@ namespace SoldeVex.PriveBex.Business.BN
                 if (CheckDetail3.Count() > 0)
                 {
                     SolreraDataTable dt = new SolreraDataTable(db, tablename);
-                    List<TableStructure> tableStructures = dt.FieldStructure = db.GetTableStructure(tablename).ToList();
-                    List<TableKey> tableKeys = db.GetTableKey(tablename).ToList();
+                    dt.FieldStructure = db.GetTableStructure(tablename).ToList();
                     if (dt.DeleteDataRows != null)
                     {
                         dt.DeleteDataRows.Clear();
@@ -261,7 +255,6 @@ namespace SoldeVex.PriveBex.Business.BN
         {
             List<Dictionary<String, Object>> insert = new List<Dictionary<String, Object>>();
             List<Dictionary<String, Object>> update = new List<Dictionary<String, Object>>();
-            List<Dictionary<String, Object>> delete = new List<Dictionary<String, Object>>();
 
             try
             {

@@ -66,13 +66,11 @@ namespace SoldeVex.PriveBex.Business.BN
                     #region Define param
 
                     string vEmployeeID = _data["EmployeeID"].ToString();
-                    string vCreateDate = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
                     string vInvoiceDate = _data["InvoiceDate"].ToString();
                     string vTreatmentType = _data["TreatmentType"].ToString();
                     string vMedicalFamily = _data["MedicalFamily"].ToString();
                     string vCostBySelf = _data["CoverageByCompany"].ToString();
                     string vSolreraScheduleDate = _data["StartDate"].ToString();
-                    string vClaimStatus = _data["ClaimStatus"].ToString();
                     bool vplafondStatus = true;
 
 
@@ -301,14 +299,9 @@ namespace SoldeVex.PriveBex.Business.BN
                     List<WhereClause> whereClauses = new List<WhereClause>();
 
                     string vEmployeeID = _data["EmployeeID"].ToString();
-                    string vCreateDate = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
-                    string vInvoiceDate = _data["InvoiceDate"].ToString();
                     string vTreatmentType = _data["TreatmentType"].ToString();
-                    string vMedicalFamily = _data["MedicalFamily"].ToString();
                     string vCostBySelf = _data["CoverageByCompany"].ToString();
-                    string vSolreraScheduleDate = _data["StartDate"].ToString();
                     string vClaimStatus = _data["ClaimStatus"].ToString();
-                    bool vplafondStatus = true;
 
 
                     if (string.IsNullOrWhiteSpace(vCostBySelf))
@@ -560,11 +553,9 @@ namespace SoldeVex.PriveBex.Business.BN
             List<Dictionary<string, object>> delDetail = new List<Dictionary<string, object>>();
             List<Dictionary<string, object>> addDetail = new List<Dictionary<string, object>>();
 
-            string vCreateDate = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
             string vEmployeeID = headerEntity["EmployeeID"].ToString();
             string vInvoiceDate = headerEntity["InvoiceDate"].ToString();
             string vTreatmentType = headerEntity["TreatmentType"].ToString();
-            string vClaimType = headerEntity["ClaimType"].ToString();
             string vClaimStatus = headerEntity["ClaimStatus"].ToString();
             string vMedicalFamily = headerEntity["MedicalFamily"].ToString();
             string vSolreraScheduleDate = headerEntity["StartDate"].ToString();
@@ -713,8 +704,7 @@ namespace SoldeVex.PriveBex.Business.BN
                     #region sync data
 
                     SolreraDataTable DataTable = new SolreraDataTable(db, tableName);
-                    List<TableStructure> FieldStructure = DataTable.FieldStructure = db.GetTableStructure(tableName).ToList();
-                    List<TableKey> KeyStructure = db.GetTableKey(tableName).ToList();
+                    DataTable.FieldStructure = db.GetTableStructure(tableName).ToList();
 
 
                     foreach (var item in detail)
@@ -1165,11 +1155,9 @@ namespace SoldeVex.PriveBex.Business.BN
                             if (plafondData != null && data2 != null)
                             {
                                 List<Dictionary<string, object>> updatePlf = new List<Dictionary<string, object>>();
-                                string vPlafond = plafondData["Plafond"].ToString();
                                 string vPlafondRemain = plafondData["PlafondRemain"].ToString();
                                 string vPlafondUsed = plafondData["PlafondUsed"].ToString();
                                 string vCoverage = data2["CoverageByCompany"].ToString();
-                                decimal decCoverage = decimal.Parse(vCoverage);
 
                                 // Remaining goes up by the header coverage, and used goes down by
                                 // the same amount. Example: remaining 2,000, used 3,000 and
@@ -1232,7 +1220,6 @@ namespace SoldeVex.PriveBex.Business.BN
         {
 
             #region Declaration
-            SolreraResult result = new SolreraResult();
             (db as DatabaseBase).EnableTransaction = true;
             #endregion Declaration
 
@@ -1490,8 +1477,7 @@ namespace SoldeVex.PriveBex.Business.BN
                     IEnumerable<Dictionary<string, object>> data = db.GetData(tableName, whereClauses);
 
                     SolreraDataTable DataTable = new SolreraDataTable(db, tableName);
-                    List<TableStructure> FieldStructure = DataTable.FieldStructure = db.GetTableStructure(tableName).ToList();
-                    List<TableKey> KeyStructure = db.GetTableKey(tableName).ToList();
+                    DataTable.FieldStructure = db.GetTableStructure(tableName).ToList();
 
                     //Check Insert for new One
                     int seqnya = detail.Count();
@@ -1674,8 +1660,7 @@ namespace SoldeVex.PriveBex.Business.BN
                 if (data.Count() > 0)
                 {
                     SolreraDataTable DataTable = new SolreraDataTable(db, "PHRPA0040");
-                    List<TableStructure> FieldStructure = DataTable.FieldStructure = db.GetTableStructure("PHRPA0040").ToList();
-                    List<TableKey> KeyStructure = db.GetTableKey("PHRPA0040").ToList();
+                    DataTable.FieldStructure = db.GetTableStructure("PHRPA0040").ToList();
 
                     if (DataTable.DeleteDataRows != null)
                         DataTable.DeleteDataRows.Clear();
@@ -1691,8 +1676,7 @@ namespace SoldeVex.PriveBex.Business.BN
                 if (dataDetail.Count() > 0)
                 {
                     SolreraDataTable DataTableDetail = new SolreraDataTable(db, "PHRPA0041");
-                    List<TableStructure> FieldStructureDetail = DataTableDetail.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
-                    List<TableKey> KeyStructureDetail = db.GetTableKey("PHRPA0041").ToList();
+                    DataTableDetail.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
 
                     if (DataTableDetail.DeleteDataRows != null)
                         DataTableDetail.DeleteDataRows.Clear();
@@ -1722,8 +1706,6 @@ namespace SoldeVex.PriveBex.Business.BN
         {
 
             #region Declaration
-
-            SolreraResult result = new SolreraResult();
 
             (db as DatabaseBase).EnableTransaction = true;
 
@@ -1847,11 +1829,8 @@ namespace SoldeVex.PriveBex.Business.BN
                 string vHeaderSeq = headerEntity["HeaderSequence"].ToString();
                 string vInvoiceDate = headerEntity["InvoiceDate"].ToString();
                 string vTreatmentType = headerEntity["TreatmentType"].ToString();
-                string vClaimType = headerEntity["ClaimType"].ToString();
                 string vMedicalFamily = headerEntity["MedicalFamily"].ToString();
                 string vSolreraScheduleDate = headerEntity["StartDate"].ToString();
-                string vEndDate = headerEntity["EndDate"].ToString();
-                string vCreateDate = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
 
                 string vPayrollType = "";
                 string vPayrollArea = "";
@@ -1968,9 +1947,8 @@ namespace SoldeVex.PriveBex.Business.BN
 
                     // Proceed Detail Item
                     SolreraDataTable dt1 = new SolreraDataTable(db, "PHRPA0043");
-                    List<TableStructure> FieldStructure1 = dt1.FieldStructure =
+                    dt1.FieldStructure =
                     db.GetTableStructure("PHRPA0043").ToList();
-                    List<TableKey> KeyStructure1 = db.GetTableKey("PHRPA0043").ToList();
 
                     if (dt1.DeleteDataRows != null)
                         dt1.DeleteDataRows.Clear();
@@ -3127,9 +3105,7 @@ namespace SoldeVex.PriveBex.Business.BN
         {
 
             #region Declaration
-            List<Dictionary<string, object>> temp = new List<Dictionary<string, object>>();
             List<WhereClause> whereClauses = new List<WhereClause>();
-            SolreraMessage _errorMessage = new SolreraMessage();
             IDatabase db = DatabaseFactory.Create();
             int z = 0;
             // This holds the running allowance balance shared across all lines of one call. It is
@@ -3548,11 +3524,9 @@ namespace SoldeVex.PriveBex.Business.BN
             List<Dictionary<string, object>> delDetail = new List<Dictionary<string, object>>();
             List<Dictionary<string, object>> addDetail = new List<Dictionary<string, object>>();
 
-            string vCreateDate = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
             string vEmployeeID = headerEntity["EmployeeID"].ToString();
             string vInvoiceDate = headerEntity["InvoiceDate"].ToString();
             string vTreatmentType = headerEntity["TreatmentType"].ToString();
-            string vClaimType = headerEntity["ClaimType"].ToString();
             string vMedicalFamily = headerEntity["MedicalFamily"].ToString();
             string vSolreraScheduleDate = headerEntity["StartDate"].ToString();
 
@@ -3593,17 +3567,6 @@ namespace SoldeVex.PriveBex.Business.BN
                 return;
             }
 
-            #region Define param
-
-            Dictionary<string, object> t = data2.FirstOrDefault();
-
-            string vPayrollType = t["PayrollType"].ToString();
-            string vPayrollArea = t["PayrollArea"].ToString();
-            string vPayrollClass = t["PayrollClass"].ToString();
-            string vPayrollGrade = t["PayrollGrade"].ToString();
-
-            #endregion Define param
-
             #endregion data1
 
 
@@ -3637,8 +3600,7 @@ namespace SoldeVex.PriveBex.Business.BN
                 #region sync data
 
                 SolreraDataTable DataTable = new SolreraDataTable(db, tableName);
-                List<TableStructure> FieldStructure = DataTable.FieldStructure = db.GetTableStructure(tableName).ToList();
-                List<TableKey> KeyStructure = db.GetTableKey(tableName).ToList();
+                DataTable.FieldStructure = db.GetTableStructure(tableName).ToList();
 
                 foreach (var item in detail)
                 {
@@ -4229,7 +4191,6 @@ namespace SoldeVex.PriveBex.Business.BN
                     item.Remove("ChangeDate");
                     item.Remove("ChangeBy");
 
-                    Dictionary<string, object> detailcntnr = new Dictionary<string, object>();
                     IEnumerable<Dictionary<string, object>> temp0 = new List<Dictionary<string, object>>();
                     IEnumerable<Dictionary<string, object>> data1 = new List<Dictionary<string, object>>();
 
@@ -4299,7 +4260,6 @@ namespace SoldeVex.PriveBex.Business.BN
             SolreraResult result = new SolreraResult();
 
             result.success = true;
-            string tempDate = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Now);
 
             #region checkMD
 
