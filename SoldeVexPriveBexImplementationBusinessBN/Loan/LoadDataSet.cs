@@ -6,7 +6,6 @@ namespace SoldeVex.PriveBex.Implementation.Business.BN.Loan
     using System.Linq;
     using System.Collections.Generic;
 	using SoldeVex.PriveBex.Data.Access;
-    using System.Configuration;
 
 
 public class LoadDataSet
@@ -15,26 +14,22 @@ public class LoadDataSet
         public List<Dictionary<string, object>> PDSLOANLASTBALANCEPELUNASAN(string param)
         {
             
-           string sParam = param ;
-            string[] bb = sParam.Split(',');
-string QryGLOBALSEQNO = bb[0].ToString().Replace("'", "''");
-string QryLBC = bb[1].ToString().Replace("'", "''");
-string QryCB = bb[2].ToString().Replace("'", "''");
-string QryROW = bb[3].ToString().Replace("'", "''"); 
+            string[] sParams = param.Split(',');
+string QryEmployeeID = sParams[0].Replace("'", "''");
+string QryPayoffDate = sParams[1].Replace("'", "''");
+string QryHeaderSequence = sParams[2].Replace("'", "''");
+string QryLoanType = sParams[3].Replace("'", "''"); 
 
 
 
 
             var oValue = new List<Dictionary<string, object>>();
             var oDatabase = DatabaseFactory.Create();
-            var oDataConfigSection = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
-            var oDbAccess = new DbAccess(oDataConfigSection.DatabaseType, oDataConfigSection.Server, oDataConfigSection.Database, oDataConfigSection.User, oDataConfigSection.Password);
-            var oWhereClause = new List<WhereClause>();
 
-            var sContextKey = string.Empty;
-            var Qry = "EXECUTE PDSLOANLASTBALANCEPELUNASAN '" + QryGLOBALSEQNO + "', '" + QryLBC + "', '" + QryCB + "', '" + QryROW + "' ";
+            var sMessage = string.Empty;
+            var Qry = "EXECUTE PDSLOANLASTBALANCEPELUNASAN '" + QryEmployeeID + "', '" + QryPayoffDate + "', '" + QryHeaderSequence + "', '" + QryLoanType + "' ";
                 
-            oValue = oDatabase.GetDataDictionaryByQuery(Qry.ToString(), ref sContextKey).ToList();  
+            oValue = oDatabase.GetDataDictionaryByQuery(Qry, ref sMessage).ToList();  
              
              
             return oValue;
