@@ -39,7 +39,7 @@ namespace SoldeVex.PriveBex.Business.BN
 
             SolreraResult result = new SolreraResult();
             (db as DatabaseBase).EnableTransaction = true;
-            string temp = "";
+            string stage = "";
 
             #endregion Declaration
 
@@ -69,17 +69,17 @@ namespace SoldeVex.PriveBex.Business.BN
                     string vInvoiceDate = _data["InvoiceDate"].ToString();
                     string vTreatmentType = _data["TreatmentType"].ToString();
                     string vMedicalFamily = _data["MedicalFamily"].ToString();
-                    string vCostBySelf = _data["CoverageByCompany"].ToString();
+                    string vCoverageByCompany = _data["CoverageByCompany"].ToString();
                     string vSolreraScheduleDate = _data["StartDate"].ToString();
                     bool vplafondStatus = true;
 
 
                     // A blank claim amount is treated as zero so that decimal.Parse does not
                     // throw.
-                    if (string.IsNullOrWhiteSpace(vCostBySelf))
-                        vCostBySelf = "0";
+                    if (string.IsNullOrWhiteSpace(vCoverageByCompany))
+                        vCoverageByCompany = "0";
 
-                    decimal decCostBySelf = decimal.Parse(vCostBySelf);
+                    decimal decCoverageByCompany = decimal.Parse(vCoverageByCompany);
 
                     #endregion Define param
 
@@ -160,11 +160,11 @@ namespace SoldeVex.PriveBex.Business.BN
                         // The header's CoverageByCompany is compared against the remaining
                         // allowance. Example: remaining 1,000 and claim 1,200 gives -200, so the
                         // claim is refused with BNMINUS.
-                        newPlafond = decRemainPlafond - decCostBySelf;
+                        newPlafond = decRemainPlafond - decCoverageByCompany;
 
 
-                        Dictionary<string, object> tempData = paramPlafond.FirstOrDefault();
-                        if (tempData["Plafond"].ToString() == "0")
+                        Dictionary<string, object> treatmentRule = paramPlafond.FirstOrDefault();
+                        if (treatmentRule["Plafond"].ToString() == "0")
                         {
                             // For unlimited treatment types the result is set so high that the
                             // non-negative check always passes.
@@ -174,9 +174,9 @@ namespace SoldeVex.PriveBex.Business.BN
                         if (newPlafond >=0)
                         {
 
-                            // temp records the stage reached, so an exception message starts with
+                            // stage records the step reached, so an exception message starts with
                             // "Header" or "Detail" to show where it failed.
-                            temp = "Header";
+                            stage = "Header";
 
                             string HeaderSeq = SaveHeaderClaim(db,
                                 Header,
@@ -185,7 +185,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                 Token,
                                 ref errorMessage);
 
-                            temp = "Detail";
+                            stage = "Detail";
 
                             // Header errors come back through errorMessage as well as through
                             // exceptions. The lines are saved only when the header left no
@@ -193,7 +193,7 @@ namespace SoldeVex.PriveBex.Business.BN
                             if (errorMessage.text == "" || errorMessage.text == null)
                             {
                                 SaveDetailClaim(db, HeaderSeq, _data, Detail, user, ref errorMessage);
-                                temp = "Done";
+                                stage = "Done";
                                 if (errorMessage.text != "" && errorMessage.text != null)
                                 {
                                     (db as DatabaseBase).Database.RollBackTransaction();
@@ -237,7 +237,7 @@ namespace SoldeVex.PriveBex.Business.BN
             {
 
                 errorMessage.type = Core.Application.Message.MessageType.Error;
-                errorMessage.text = temp + ex.Message;
+                errorMessage.text = stage + ex.Message;
 
                 (db as DatabaseBase).Database.RollBackTransaction();
 
@@ -300,14 +300,14 @@ namespace SoldeVex.PriveBex.Business.BN
 
                     string vEmployeeID = _data["EmployeeID"].ToString();
                     string vTreatmentType = _data["TreatmentType"].ToString();
-                    string vCostBySelf = _data["CoverageByCompany"].ToString();
+                    string vCoverageByCompany = _data["CoverageByCompany"].ToString();
                     string vClaimStatus = _data["ClaimStatus"].ToString();
 
 
-                    if (string.IsNullOrWhiteSpace(vCostBySelf))
-                        vCostBySelf = "0";
+                    if (string.IsNullOrWhiteSpace(vCoverageByCompany))
+                        vCoverageByCompany = "0";
 
-                    decimal decCostBySelf = decimal.Parse(vCostBySelf);
+                    decimal decCoverageByCompany = decimal.Parse(vCoverageByCompany);
 
                     #endregion Declaration
 
@@ -323,7 +323,7 @@ namespace SoldeVex.PriveBex.Business.BN
 
                     // The company-paid amount is posted to payroll only when the treatment type
                     // has a rule and the claim amount is positive.
-                    if (paramPlafond.Count() > 0 && decCostBySelf > 0)
+                    if (paramPlafond.Count() > 0 && decCoverageByCompany > 0)
                     {
 
                         string vWageTypeCoverage = paramPlafond.FirstOrDefault()["WageTypeCoverage"].ToString();
@@ -341,28 +341,28 @@ namespace SoldeVex.PriveBex.Business.BN
 
                                 string tableName = "PHRPA0005";
 
-                                SolreraDataTable DataTable1 = new SolreraDataTable(db, tableName);
-                                List<TableStructure> FieldStructure1 = DataTable1.FieldStructure = db.GetTableStructure(tableName).ToList();
-                                List<TableKey> KeyStructure1 = db.GetTableKey(tableName).ToList();
+                                SolreraDataTable DataTableECM = new SolreraDataTable(db, tableName);
+                                List<TableStructure> FieldStructureECM = DataTableECM.FieldStructure = db.GetTableStructure(tableName).ToList();
+                                List<TableKey> KeyStructureECM = db.GetTableKey(tableName).ToList();
 
-                                List<Dictionary<string, object>> _data1 = new List<Dictionary<string, object>>();
-                                Dictionary<string, object> temp1 = new Dictionary<string, object>();
+                                List<Dictionary<string, object>> ecmRows = new List<Dictionary<string, object>>();
+                                Dictionary<string, object> ecmRow = new Dictionary<string, object>();
 
                                 string vStartDate = _data["PaidDate"].ToString();
 
-                                temp1.Add("StartDate", vStartDate);
-                                temp1.Add("EndDate", vStartDate);
-                                temp1.Add("EmployeeID", vEmployeeID);
-                                temp1.Add("WageType", vWageTypeCoverage);
-                                temp1.Add("Sequence", "1");
-                                temp1.Add("Number", 1);
-                                temp1.Add("Flag", "D");
-                                temp1.Add("Amount", decCostBySelf);
-                                temp1.Add("Currency", "IDR");
-                                temp1.Add("CreateBy", user.UserName);
-                                temp1.Add("CreateDate", DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now));
-                                temp1.Add("ChangeBy", user.UserName);
-                                temp1.Add("ChangeDate", DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now));
+                                ecmRow.Add("StartDate", vStartDate);
+                                ecmRow.Add("EndDate", vStartDate);
+                                ecmRow.Add("EmployeeID", vEmployeeID);
+                                ecmRow.Add("WageType", vWageTypeCoverage);
+                                ecmRow.Add("Sequence", "1");
+                                ecmRow.Add("Number", 1);
+                                ecmRow.Add("Flag", "D");
+                                ecmRow.Add("Amount", decCoverageByCompany);
+                                ecmRow.Add("Currency", "IDR");
+                                ecmRow.Add("CreateBy", user.UserName);
+                                ecmRow.Add("CreateDate", DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now));
+                                ecmRow.Add("ChangeBy", user.UserName);
+                                ecmRow.Add("ChangeDate", DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now));
 
                                 // Status "04" switches the header save below to ActionSave.Update.
                                 // This also changes how the header sequence is resolved.
@@ -371,7 +371,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                     action = ActionSave.Update;
                                 }
 
-                                _data1.Add(temp1);
+                                ecmRows.Add(ecmRow);
 
 
 
@@ -407,29 +407,29 @@ namespace SoldeVex.PriveBex.Business.BN
                                     TargetValue = vStartDate
                                 });
 
-                                IEnumerable<Dictionary<string, object>> findData1 = db.GetData(tableName, whereClauses);
+                                IEnumerable<Dictionary<string, object>> existingECM = db.GetData(tableName, whereClauses);
 
                                 // An existing entry of this employee for the same wage type and the
                                 // same single-day period is edited rather than added. This way a
                                 // repeated save does not post the amount twice.
-                                ActionSave act = ActionSave.Add;
-                                if (findData1.Count() > 0)
+                                ActionSave ecmAction = ActionSave.Add;
+                                if (existingECM.Count() > 0)
                                 {
-                                    act = ActionSave.Edit;
+                                    ecmAction = ActionSave.Edit;
                                 }
 
 
                                 #endregion checkData
 
                                 Data.Element.InsertData.SetDataEntityTimeConstraint(db,
-                                DataTable1,
+                                DataTableECM,
                                 tableName,
                                 "StartDate",
                                 "EndDate",
-                                KeyStructure1,
-                                FieldStructure1,
-                                _data1,
-                                act,
+                                KeyStructureECM,
+                                FieldStructureECM,
+                                ecmRows,
+                                ecmAction,
                                 user,
                                 Token,
                                 false,
@@ -564,7 +564,7 @@ namespace SoldeVex.PriveBex.Business.BN
 
             #endregion Declaration
 
-            #region data1
+            #region storedHeader
 
             whereClauses.Add(new WhereClause
             {
@@ -580,11 +580,11 @@ namespace SoldeVex.PriveBex.Business.BN
                 TargetValue = HeaderSeq.ToString()
             });
 
-            Dictionary<string, object> data2 = db.GetData("PHRPA0042", whereClauses).FirstOrDefault();
+            Dictionary<string, object> storedHeader = db.GetData("PHRPA0042", whereClauses).FirstOrDefault();
 
-            #endregion data1
+            #endregion storedHeader
 
-            #region data2
+            #region payrollData
 
             whereClauses.Clear();
 
@@ -608,13 +608,13 @@ namespace SoldeVex.PriveBex.Business.BN
                 TargetValue = vSolreraScheduleDate
             });
 
-            IEnumerable<Dictionary<string, object>> data3 = db.GetData("PHRPA0003", whereClauses);
+            IEnumerable<Dictionary<string, object>> payrollData = db.GetData("PHRPA0003", whereClauses);
 
-            #endregion data2
+            #endregion payrollData
 
             // Without a payroll assignment on the schedule date, no lines are saved and no error
             // is reported. SaveClaim then commits only the header.
-            if (data3.Count() == 0)
+            if (payrollData.Count() == 0)
             {
                 return;
 
@@ -623,19 +623,19 @@ namespace SoldeVex.PriveBex.Business.BN
             {
                 #region Define param
 
-                Dictionary<string, object> t = data3.FirstOrDefault();
+                Dictionary<string, object> payroll = payrollData.FirstOrDefault();
 
-                string vPayrollType = t["PayrollType"].ToString();
-                string vPayrollArea = t["PayrollArea"].ToString();
-                string vPayrollClass = t["PayrollClass"].ToString();
-                string vPayrollGrade = t["PayrollGrade"].ToString();
+                string vPayrollType = payroll["PayrollType"].ToString();
+                string vPayrollArea = payroll["PayrollArea"].ToString();
+                string vPayrollClass = payroll["PayrollClass"].ToString();
+                string vPayrollGrade = payroll["PayrollGrade"].ToString();
 
                 #endregion Define param
 
                 #region detail
 
                 whereClauses.Clear();
-                IEnumerable<Dictionary<string, object>> data0 = new List<Dictionary<string, object>>();
+                IEnumerable<Dictionary<string, object>> coverRules = new List<Dictionary<string, object>>();
 
                 whereClauses.Add(new WhereClause
                 {
@@ -662,11 +662,11 @@ namespace SoldeVex.PriveBex.Business.BN
                     TargetValue = vSolreraScheduleDate
                 });
 
-                data0 = db.GetData("PHRBNMEDTREATCOVER", whereClauses);
+                coverRules = db.GetData("PHRBNMEDTREATCOVER", whereClauses);
 
                 // "*" in any payroll column of a coverage rule matches every employee value. A
                 // rule must pass all four columns to apply.
-                data0 = data0.Where(a => a["PayType"].ToString() == vPayrollType || a["PayType"].ToString() == "*")
+                coverRules = coverRules.Where(a => a["PayType"].ToString() == vPayrollType || a["PayType"].ToString() == "*")
                             .Where(a => a["PayArea"].ToString() == vPayrollArea || a["PayArea"].ToString() == "*")
                             .Where(a => a["PayClass"].ToString() == vPayrollClass || a["PayClass"].ToString() == "*")
                             .Where(a => a["PayGrade"].ToString() == vPayrollGrade || a["PayGrade"].ToString() == "*");
@@ -709,10 +709,10 @@ namespace SoldeVex.PriveBex.Business.BN
 
                     foreach (var item in detail)
                     {
-                        int chckDt = (from r in existingData
+                        int matchCount = (from r in existingData
                                       where r["Sequence"].ToString() == item["Sequence"].ToString()
                                       select r).Count();
-                        if (chckDt == 0)
+                        if (matchCount == 0)
                         {
                             addDetail.Add(item);
                         }
@@ -723,14 +723,14 @@ namespace SoldeVex.PriveBex.Business.BN
                     // for another removes the old one, and the allowance is refunded below.
                     if (existingData.Count() > detail.Count() - addDetail.Count())
                     {
-                        foreach (var i in existingData)
+                        foreach (var stored in existingData)
                         {
-                            int chkDt = (from r in detail
-                                         where r["Sequence"].ToString() == i["Sequence"].ToString()
+                            int matchCount = (from r in detail
+                                         where r["Sequence"].ToString() == stored["Sequence"].ToString()
                                          select r).Count();
-                            if (chkDt == 0)
+                            if (matchCount == 0)
                             {
-                                delDetail.Add(i);
+                                delDetail.Add(stored);
                             }
                         }
                     }
@@ -762,10 +762,10 @@ namespace SoldeVex.PriveBex.Business.BN
                             // through the coverage rule, not the amount that was originally
                             // deducted. Both paths must use the same formula or the balance
                             // drifts.
-                            decimal vCostBySelf = dtl.Where(a => a.Key == "CoverageByCompany").Count() > 0 ? decimal.Parse(dtl["CoverageByCompany"].ToString()) : 0;
+                            decimal vCoverageByCompany = dtl.Where(a => a.Key == "CoverageByCompany").Count() > 0 ? decimal.Parse(dtl["CoverageByCompany"].ToString()) : 0;
 
                             IEnumerable<Dictionary<string, object>> paramPlafond =
-                                data0.Where(a => a["CostType"].ToString() == dtl["CostType"].ToString());
+                                coverRules.Where(a => a["CostType"].ToString() == dtl["CostType"].ToString());
 
                             if (paramPlafond.Count() > 0)
                             {
@@ -791,13 +791,13 @@ namespace SoldeVex.PriveBex.Business.BN
                                     // percentage always applies. Example: 200 at 90% refunds 180.
                                     // At or above a limit of 1000 with 60%, the refund is a flat
                                     // 600.
-                                    if (vCostBySelf < TransactionLimit || TransactionLimit == 0)
+                                    if (vCoverageByCompany < TransactionLimit || TransactionLimit == 0)
                                     {
-                                        vCostBySelf = vCostBySelf * (CovCompanyInLimit / 100);
+                                        vCoverageByCompany = vCoverageByCompany * (CovCompanyInLimit / 100);
                                     }
                                     else
                                     {
-                                        vCostBySelf = TransactionLimit * (CovCompanyOverLimit / 100);
+                                        vCoverageByCompany = TransactionLimit * (CovCompanyOverLimit / 100);
                                     }
 
                                     string tempRemainPlafond = masterPlafondData["PlafondRemain"].ToString();
@@ -810,7 +810,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                     // remaining allowance. PlafondUsed is recomputed as Plafond
                                     // minus remaining, so the two always sum to Plafond.
                                     tempRemainPlafond =
-                                        (decimal.Parse(tempRemainPlafond) + vCostBySelf)
+                                        (decimal.Parse(tempRemainPlafond) + vCoverageByCompany)
                                         .ToString();
 
                                     if (masterPlafondData.ContainsKey("PlafondRemain"))
@@ -824,17 +824,17 @@ namespace SoldeVex.PriveBex.Business.BN
 
                                         updatePlf.Add(masterPlafondData);
 
-                                        SolreraDataTable dt1 = new SolreraDataTable(db, "PHRPA0041");
-                                        dt1.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
+                                        SolreraDataTable dtPlafond = new SolreraDataTable(db, "PHRPA0041");
+                                        dtPlafond.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
 
-                                        if (dt1.DeleteDataRows != null)
-                                            dt1.DeleteDataRows.Clear();
-                                        if (dt1.UpdateDataRows != null)
-                                            dt1.UpdateDataRows.Clear();
-                                        if (dt1.NewDataRows != null)
-                                            dt1.NewDataRows.Clear();
-                                        dt1.UpdateDataRows = updatePlf.ToList();
-                                        dt1.SaveNonCommit();
+                                        if (dtPlafond.DeleteDataRows != null)
+                                            dtPlafond.DeleteDataRows.Clear();
+                                        if (dtPlafond.UpdateDataRows != null)
+                                            dtPlafond.UpdateDataRows.Clear();
+                                        if (dtPlafond.NewDataRows != null)
+                                            dtPlafond.NewDataRows.Clear();
+                                        dtPlafond.UpdateDataRows = updatePlf.ToList();
+                                        dtPlafond.SaveNonCommit();
 
                                     }
                                 }
@@ -878,11 +878,11 @@ namespace SoldeVex.PriveBex.Business.BN
 
                             #region check existing
 
-                            decimal vCostBeforeDel = 0;
+                            decimal vCoverageBefore = 0;
 
-                            decimal vCostBySelf = row.Where(a => a.Key == "CoverageByCompany").Count() > 0 ? decimal.Parse(row["CoverageByCompany"].ToString()) : 0;
+                            decimal vCoverageByCompany = row.Where(a => a.Key == "CoverageByCompany").Count() > 0 ? decimal.Parse(row["CoverageByCompany"].ToString()) : 0;
 
-                            IEnumerable<Dictionary<string, object>> paramPlafond = data0.Where(a => a["CostType"].ToString() == row["CostType"].ToString());
+                            IEnumerable<Dictionary<string, object>> paramPlafond = coverRules.Where(a => a["CostType"].ToString() == row["CostType"].ToString());
 
                             if (paramPlafond.Count() > 0)
                             {
@@ -891,28 +891,28 @@ namespace SoldeVex.PriveBex.Business.BN
                                 decimal CovCompanyOverLimit = decimal.Parse(paramPlafond.FirstOrDefault()["CovCompanyOverLimit"].ToString());
 
 
-                                if (vCostBySelf < TransactionLimit || TransactionLimit == 0)
+                                if (vCoverageByCompany < TransactionLimit || TransactionLimit == 0)
                                 {
-                                    vCostBySelf = vCostBySelf * (CovCompanyInLimit / 100);
+                                    vCoverageByCompany = vCoverageByCompany * (CovCompanyInLimit / 100);
                                 }
                                 else
                                 {
-                                    vCostBySelf = TransactionLimit * (CovCompanyOverLimit / 100);
+                                    vCoverageByCompany = TransactionLimit * (CovCompanyOverLimit / 100);
                                 }
 
                                 // First() throws when the line's Sequence is not stored yet. This
                                 // is the case for new lines with a matching coverage rule. The
                                 // exception reaches SaveClaim, which rolls back.
                                 Dictionary<string, object> existingRow = existingData.Where(a => a["Sequence"].ToString() == row["Sequence"].ToString()).First();
-                                vCostBeforeDel = decimal.Parse(existingRow["CoverageByCompany"].ToString());
+                                vCoverageBefore = decimal.Parse(existingRow["CoverageByCompany"].ToString());
                                 // The stored CoverageByCompany goes through the same coverage rule,
                                 // and the difference of the two company shares is returned to the
                                 // balance. Example: stored share 500 and new share 400 gives 100
                                 // back; a line saved again unchanged gives 0.
-                                vCostBeforeDel = vCostBeforeDel < TransactionLimit || TransactionLimit == 0
-                                    ? vCostBeforeDel * (CovCompanyInLimit / 100)
+                                vCoverageBefore = vCoverageBefore < TransactionLimit || TransactionLimit == 0
+                                    ? vCoverageBefore * (CovCompanyInLimit / 100)
                                     : TransactionLimit * (CovCompanyOverLimit / 100);
-                                decimal resetCostBySelf = vCostBeforeDel - vCostBySelf;
+                                decimal resetCoverage = vCoverageBefore - vCoverageByCompany;
 
                                 Dictionary<string, object> masterPlafondData = GetPlafondMedical(db,
                                     vEmployeeID,
@@ -930,31 +930,31 @@ namespace SoldeVex.PriveBex.Business.BN
 
 
                                     tempRemainPlafond =
-                                        (decimal.Parse(tempRemainPlafond) + resetCostBySelf)
+                                        (decimal.Parse(tempRemainPlafond) + resetCoverage)
                                         .ToString();
 
                                     if (masterPlafondData.ContainsKey("PlafondRemain"))
                                     {
 
-                                        List<Dictionary<string, object>> uptPlf = new List<Dictionary<string, object>>();
+                                        List<Dictionary<string, object>> updatePlf = new List<Dictionary<string, object>>();
                                         string vPlafond = masterPlafondData["Plafond"].ToString();
 
                                         masterPlafondData["PlafondRemain"] = tempRemainPlafond;
                                         masterPlafondData["PlafondUsed"] = (decimal.Parse(vPlafond) - decimal.Parse(tempRemainPlafond)).ToString();
 
-                                        uptPlf.Add(masterPlafondData);
+                                        updatePlf.Add(masterPlafondData);
 
-                                        SolreraDataTable updt = new SolreraDataTable(db, "PHRPA0041");
-                                        updt.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
+                                        SolreraDataTable dtPlafond = new SolreraDataTable(db, "PHRPA0041");
+                                        dtPlafond.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
 
-                                        if (updt.DeleteDataRows != null)
-                                            updt.DeleteDataRows.Clear();
-                                        if (updt.UpdateDataRows != null)
-                                            updt.UpdateDataRows.Clear();
-                                        if (updt.NewDataRows != null)
-                                            updt.NewDataRows.Clear();
-                                        updt.UpdateDataRows = uptPlf.ToList();
-                                        updt.SaveNonCommit();
+                                        if (dtPlafond.DeleteDataRows != null)
+                                            dtPlafond.DeleteDataRows.Clear();
+                                        if (dtPlafond.UpdateDataRows != null)
+                                            dtPlafond.UpdateDataRows.Clear();
+                                        if (dtPlafond.NewDataRows != null)
+                                            dtPlafond.NewDataRows.Clear();
+                                        dtPlafond.UpdateDataRows = updatePlf.ToList();
+                                        dtPlafond.SaveNonCommit();
 
                                     }
 
@@ -986,39 +986,39 @@ namespace SoldeVex.PriveBex.Business.BN
                         if (DataTable.NewDataRows != null)
                             DataTable.NewDataRows.Clear();
 
-                        foreach (var row1 in addDetail)
+                        foreach (var row in addDetail)
                         {
 
                             #region addData
 
-                            if (row1.ContainsKey("EmployeeID"))
+                            if (row.ContainsKey("EmployeeID"))
                             {
-                                row1["EmployeeID"] = headerEntity["EmployeeID"].ToString();
+                                row["EmployeeID"] = headerEntity["EmployeeID"].ToString();
                             }
 
-                            if (row1.ContainsKey("HeaderSequence"))
+                            if (row.ContainsKey("HeaderSequence"))
                             {
-                                row1["HeaderSequence"] = HeaderSeq;
+                                row["HeaderSequence"] = HeaderSeq;
                             }
 
-                            if (row1.ContainsKey("CreateBy"))
+                            if (row.ContainsKey("CreateBy"))
                             {
-                                row1["CreateBy"] = user.UserName;
+                                row["CreateBy"] = user.UserName;
                             }
 
-                            if (row1.ContainsKey("CreateDate"))
+                            if (row.ContainsKey("CreateDate"))
                             {
-                                row1["CreateDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
+                                row["CreateDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                             }
 
-                            if (row1.ContainsKey("ChangeBy"))
+                            if (row.ContainsKey("ChangeBy"))
                             {
-                                row1["ChangeBy"] = user.UserName;
+                                row["ChangeBy"] = user.UserName;
                             }
 
-                            if (row1.ContainsKey("ChangeDate"))
+                            if (row.ContainsKey("ChangeDate"))
                             {
-                                row1["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
+                                row["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                             }
 
                             #endregion addData
@@ -1027,16 +1027,16 @@ namespace SoldeVex.PriveBex.Business.BN
 
                             #region existing data
 
-                            decimal vCostBySelf = 0;
+                            decimal vCoverageByCompany = 0;
 
                             // New lines deduct their calculated company share from the remaining
                             // allowance. This can drive it below zero, because no floor is applied
                             // here.
-                            vCostBySelf = row1.Where(a => a.Key == "CoverageByCompany").Count() > 0 ? decimal.Parse(row1["CoverageByCompany"].ToString()) : 0;
+                            vCoverageByCompany = row.Where(a => a.Key == "CoverageByCompany").Count() > 0 ? decimal.Parse(row["CoverageByCompany"].ToString()) : 0;
 
 
                             IEnumerable<Dictionary<string, object>> paramPlafond =
-                                data0.Where(a => a["CostType"].ToString() == row1["CostType"].ToString());
+                                coverRules.Where(a => a["CostType"].ToString() == row["CostType"].ToString());
 
                             if (paramPlafond.Count() > 0)
                             {
@@ -1056,13 +1056,13 @@ namespace SoldeVex.PriveBex.Business.BN
                                     decimal CovCompanyOverLimit = decimal.Parse(paramPlafond.FirstOrDefault()["CovCompanyOverLimit"].ToString());
 
 
-                                    if (vCostBySelf < TransactionLimit || TransactionLimit == 0)
+                                    if (vCoverageByCompany < TransactionLimit || TransactionLimit == 0)
                                     {
-                                        vCostBySelf = vCostBySelf * (CovCompanyInLimit / 100);
+                                        vCoverageByCompany = vCoverageByCompany * (CovCompanyInLimit / 100);
                                     }
                                     else
                                     {
-                                        vCostBySelf = TransactionLimit * (CovCompanyOverLimit / 100);
+                                        vCoverageByCompany = TransactionLimit * (CovCompanyOverLimit / 100);
                                     }
 
                                     string tempRemainPlafond = masterPlafondData["PlafondRemain"].ToString();
@@ -1071,7 +1071,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                         tempRemainPlafond = "0";
 
                                     tempRemainPlafond =
-                                        (decimal.Parse(tempRemainPlafond) - vCostBySelf)
+                                        (decimal.Parse(tempRemainPlafond) - vCoverageByCompany)
                                         .ToString();
 
                                     if (masterPlafondData.ContainsKey("PlafondRemain"))
@@ -1085,17 +1085,17 @@ namespace SoldeVex.PriveBex.Business.BN
 
                                         updatePlf.Add(masterPlafondData);
 
-                                        SolreraDataTable upd2 = new SolreraDataTable(db, "PHRPA0041");
-                                        upd2.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
+                                        SolreraDataTable dtPlafond = new SolreraDataTable(db, "PHRPA0041");
+                                        dtPlafond.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
 
-                                        if (upd2.DeleteDataRows != null)
-                                            upd2.DeleteDataRows.Clear();
-                                        if (upd2.UpdateDataRows != null)
-                                            upd2.UpdateDataRows.Clear();
-                                        if (upd2.NewDataRows != null)
-                                            upd2.NewDataRows.Clear();
-                                        upd2.UpdateDataRows = updatePlf.ToList();
-                                        upd2.SaveNonCommit();
+                                        if (dtPlafond.DeleteDataRows != null)
+                                            dtPlafond.DeleteDataRows.Clear();
+                                        if (dtPlafond.UpdateDataRows != null)
+                                            dtPlafond.UpdateDataRows.Clear();
+                                        if (dtPlafond.NewDataRows != null)
+                                            dtPlafond.NewDataRows.Clear();
+                                        dtPlafond.UpdateDataRows = updatePlf.ToList();
+                                        dtPlafond.SaveNonCommit();
 
                                     }
 
@@ -1149,15 +1149,15 @@ namespace SoldeVex.PriveBex.Business.BN
                                 vTreatmentType,
                                 vMedicalFamily).FirstOrDefault();
 
-                            // data2 is the header as read before this call's header save became
+                            // storedHeader is the header as read before this call's header save became
                             // visible to the query, depending on the data layer. When no header is
                             // found, nothing is refunded.
-                            if (plafondData != null && data2 != null)
+                            if (plafondData != null && storedHeader != null)
                             {
                                 List<Dictionary<string, object>> updatePlf = new List<Dictionary<string, object>>();
                                 string vPlafondRemain = plafondData["PlafondRemain"].ToString();
                                 string vPlafondUsed = plafondData["PlafondUsed"].ToString();
-                                string vCoverage = data2["CoverageByCompany"].ToString();
+                                string vCoverage = storedHeader["CoverageByCompany"].ToString();
 
                                 // Remaining goes up by the header coverage, and used goes down by
                                 // the same amount. Example: remaining 2,000, used 3,000 and
@@ -1502,12 +1502,12 @@ namespace SoldeVex.PriveBex.Business.BN
 
                         string tsequence = dtl["Sequence"].ToString();
 
-                        int chckDt = (from t in data
+                        int matchCount = (from t in data
                                       where t["Sequence"].ToString() == tsequence
                                       select t)
                                         .Count();
 
-                        if (chckDt == 0)
+                        if (matchCount == 0)
                         {
                             addDetail.Add(dtl);
                         }
@@ -1519,11 +1519,11 @@ namespace SoldeVex.PriveBex.Business.BN
                         foreach (var i in data)
                         {
                             string isequence = i["Sequence"].ToString();
-                            int chckDt = (from t in detail
+                            int matchCount = (from t in detail
                                           where t["Sequence"].ToString() == isequence
                                           select t).Count();
 
-                            if (chckDt == 0)
+                            if (matchCount == 0)
                             {
                                 delDetail.Add(i);
                             }
@@ -1747,16 +1747,16 @@ namespace SoldeVex.PriveBex.Business.BN
                     TargetValue = _data["HeaderSequence"].ToString()
                 });
 
-                var phrpa0042 = db.GetData("PHRPA0042", whereClauses);
+                var claimHeaders = db.GetData("PHRPA0042", whereClauses);
                 bool isAllow = true;
 
                 // The header must be found with exactly the given StartDate, EndDate and sequence.
                 // Otherwise FirstOrDefault returns null, this line throws, and the catch rolls
                 // back.
-                string tempCL = phrpa0042.FirstOrDefault()["ClaimStatus"].ToString();
+                string claimStatus = claimHeaders.FirstOrDefault()["ClaimStatus"].ToString();
                 // Claims with status "04" or "05" cannot be deleted. The transaction is then
                 // closed without commit or rollback, and only a fixed English message is returned.
-                if (tempCL == "04" || tempCL == "05")
+                if (claimStatus == "04" || claimStatus == "05")
                 {
                     isAllow = false;
 
@@ -1855,7 +1855,7 @@ namespace SoldeVex.PriveBex.Business.BN
                     TargetValue = vHeaderSeq.ToString()
                 });
 
-                IEnumerable<Dictionary<string, object>> data1 = db.GetData("PHRPA0043", whereClauses);
+                IEnumerable<Dictionary<string, object>> claimLines = db.GetData("PHRPA0043", whereClauses);
 
                 whereClauses.Clear();
 
@@ -1880,9 +1880,9 @@ namespace SoldeVex.PriveBex.Business.BN
                     TargetValue = vSolreraScheduleDate
                 });
 
-                IEnumerable<Dictionary<string, object>> data3 = db.GetData("PHRPA0003", whereClauses);
+                IEnumerable<Dictionary<string, object>> payrollData = db.GetData("PHRPA0003", whereClauses);
 
-                if (data3.Count() == 0)
+                if (payrollData.Count() == 0)
                 {
                     return;
 
@@ -1892,12 +1892,12 @@ namespace SoldeVex.PriveBex.Business.BN
 
                 #region proceed
 
-                Dictionary<string, object> t = data3.FirstOrDefault();
+                Dictionary<string, object> payroll = payrollData.FirstOrDefault();
 
-                vPayrollType = t["PayrollType"].ToString();
-                vPayrollArea = t["PayrollArea"].ToString();
-                vPayrollClass = t["PayrollClass"].ToString();
-                vPayrollGrade = t["PayrollGrade"].ToString();
+                vPayrollType = payroll["PayrollType"].ToString();
+                vPayrollArea = payroll["PayrollArea"].ToString();
+                vPayrollClass = payroll["PayrollClass"].ToString();
+                vPayrollGrade = payroll["PayrollGrade"].ToString();
 
                 whereClauses.Clear();
                 whereClauses.Add(new WhereClause
@@ -1925,9 +1925,9 @@ namespace SoldeVex.PriveBex.Business.BN
                     TargetValue = vSolreraScheduleDate
                 });
 
-                IEnumerable<Dictionary<string, object>> data0 = db.GetData("PHRBNMEDTREATCOVER", whereClauses);
+                IEnumerable<Dictionary<string, object>> coverRules = db.GetData("PHRBNMEDTREATCOVER", whereClauses);
 
-                data0 = data0.Where(a => a["PayType"].ToString() ==
+                coverRules = coverRules.Where(a => a["PayType"].ToString() ==
                                                 vPayrollType ||
                                                 a["PayType"].ToString() == "*")
                                             .Where(a => a["PayArea"].ToString() ==
@@ -1940,39 +1940,39 @@ namespace SoldeVex.PriveBex.Business.BN
                                                 vPayrollGrade ||
                                                 a["PayGrade"].ToString() == "*");
 
-                if (data1.Count() > 0)
+                if (claimLines.Count() > 0)
                 {
 
                     #region "Proceed"
 
                     // Proceed Detail Item
-                    SolreraDataTable dt1 = new SolreraDataTable(db, "PHRPA0043");
-                    dt1.FieldStructure =
+                    SolreraDataTable dtLines = new SolreraDataTable(db, "PHRPA0043");
+                    dtLines.FieldStructure =
                     db.GetTableStructure("PHRPA0043").ToList();
 
-                    if (dt1.DeleteDataRows != null)
-                        dt1.DeleteDataRows.Clear();
-                    if (dt1.UpdateDataRows != null)
-                        dt1.UpdateDataRows.Clear();
-                    if (dt1.NewDataRows != null)
-                        dt1.NewDataRows.Clear();
+                    if (dtLines.DeleteDataRows != null)
+                        dtLines.DeleteDataRows.Clear();
+                    if (dtLines.UpdateDataRows != null)
+                        dtLines.UpdateDataRows.Clear();
+                    if (dtLines.NewDataRows != null)
+                        dtLines.NewDataRows.Clear();
 
-                    dt1.DeleteDataRows = data1.ToList();
-                    dt1.SaveNonCommit();
+                    dtLines.DeleteDataRows = claimLines.ToList();
+                    dtLines.SaveNonCommit();
 
-                    foreach (var de in data1)
+                    foreach (var line in claimLines)
                     {
 
                         #region Reset Plafond
 
-                        String costType = de["CostType"].ToString();
-                        decimal vCostBySelf = decimal.Parse(de["CoverageByCompany"].ToString());
-                        IEnumerable<Dictionary<string, object>> vparamPlafond =
-                              data0
+                        String costType = line["CostType"].ToString();
+                        decimal vCoverageByCompany = decimal.Parse(line["CoverageByCompany"].ToString());
+                        IEnumerable<Dictionary<string, object>> paramPlafond =
+                              coverRules
                                    .Where(a => a["CostType"].ToString() ==
                                         costType);
 
-                        if (vparamPlafond.Count() > 0)
+                        if (paramPlafond.Count() > 0)
                         {
                             Dictionary<string, object> masterPlafondData = GetPlafondMedical(db,
                                         vEmployeeID,
@@ -1983,18 +1983,18 @@ namespace SoldeVex.PriveBex.Business.BN
                             if (masterPlafondData != null)
                             {
 
-                                decimal TransactionLimit = decimal.Parse(vparamPlafond.FirstOrDefault()["TransactionLimit"].ToString());
-                                decimal CovCompanyInLimit = decimal.Parse(vparamPlafond.FirstOrDefault()["CovCompanyInLimit"].ToString());
-                                decimal CovCompanyOverLimit = decimal.Parse(vparamPlafond.FirstOrDefault()["CovCompanyOverLimit"].ToString());
+                                decimal TransactionLimit = decimal.Parse(paramPlafond.FirstOrDefault()["TransactionLimit"].ToString());
+                                decimal CovCompanyInLimit = decimal.Parse(paramPlafond.FirstOrDefault()["CovCompanyInLimit"].ToString());
+                                decimal CovCompanyOverLimit = decimal.Parse(paramPlafond.FirstOrDefault()["CovCompanyOverLimit"].ToString());
 
 
-                                if (vCostBySelf < TransactionLimit || TransactionLimit == 0)
+                                if (vCoverageByCompany < TransactionLimit || TransactionLimit == 0)
                                 {
-                                    vCostBySelf = vCostBySelf * (CovCompanyInLimit / 100);
+                                    vCoverageByCompany = vCoverageByCompany * (CovCompanyInLimit / 100);
                                 }
                                 else
                                 {
-                                    vCostBySelf = TransactionLimit * (CovCompanyOverLimit / 100);
+                                    vCoverageByCompany = TransactionLimit * (CovCompanyOverLimit / 100);
                                 }
 
 
@@ -2009,7 +2009,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                         tempRemainPlafond = "0";
 
                                     tempRemainPlafond =
-                                        (decimal.Parse(tempRemainPlafond) + vCostBySelf)
+                                        (decimal.Parse(tempRemainPlafond) + vCoverageByCompany)
                                         .ToString();
 
                                     if (masterPlafondData.ContainsKey("PlafondRemain"))
@@ -2023,17 +2023,17 @@ namespace SoldeVex.PriveBex.Business.BN
 
                                         updatePlf.Add(masterPlafondData);
 
-                                        SolreraDataTable dt2 = new SolreraDataTable(db, "PHRPA0041");
-                                        dt2.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
+                                        SolreraDataTable dtPlafond = new SolreraDataTable(db, "PHRPA0041");
+                                        dtPlafond.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
 
-                                        if (dt2.DeleteDataRows != null)
-                                            dt2.DeleteDataRows.Clear();
-                                        if (dt2.UpdateDataRows != null)
-                                            dt2.UpdateDataRows.Clear();
-                                        if (dt2.NewDataRows != null)
-                                            dt2.NewDataRows.Clear();
-                                        dt2.UpdateDataRows = updatePlf.ToList();
-                                        dt2.SaveNonCommit();
+                                        if (dtPlafond.DeleteDataRows != null)
+                                            dtPlafond.DeleteDataRows.Clear();
+                                        if (dtPlafond.UpdateDataRows != null)
+                                            dtPlafond.UpdateDataRows.Clear();
+                                        if (dtPlafond.NewDataRows != null)
+                                            dtPlafond.NewDataRows.Clear();
+                                        dtPlafond.UpdateDataRows = updatePlf.ToList();
+                                        dtPlafond.SaveNonCommit();
 
                                     }
 
@@ -2076,18 +2076,18 @@ namespace SoldeVex.PriveBex.Business.BN
 
                 IEnumerable<Dictionary<string, object>> header = db.GetData("PHRPA0042", whereClauses);
 
-                SolreraDataTable dt = new SolreraDataTable(db, "PHRPA0042");
-                dt.FieldStructure = db.GetTableStructure("PHRPA0042").ToList();
+                SolreraDataTable dtHeader = new SolreraDataTable(db, "PHRPA0042");
+                dtHeader.FieldStructure = db.GetTableStructure("PHRPA0042").ToList();
 
-                if (dt.DeleteDataRows != null)
-                    dt.DeleteDataRows.Clear();
-                if (dt.UpdateDataRows != null)
-                    dt.UpdateDataRows.Clear();
-                if (dt.NewDataRows != null)
-                    dt.NewDataRows.Clear();
+                if (dtHeader.DeleteDataRows != null)
+                    dtHeader.DeleteDataRows.Clear();
+                if (dtHeader.UpdateDataRows != null)
+                    dtHeader.UpdateDataRows.Clear();
+                if (dtHeader.NewDataRows != null)
+                    dtHeader.NewDataRows.Clear();
 
-                dt.DeleteDataRows = header.ToList();
-                dt.SaveNonCommit();
+                dtHeader.DeleteDataRows = header.ToList();
+                dtHeader.SaveNonCommit();
 
 
 
@@ -2102,11 +2102,11 @@ namespace SoldeVex.PriveBex.Business.BN
                     TargetValue = vTreatmentType
                 });
 
-                var phrbne = db.GetData("PHRBNMEDTREATTYP", whereClauses);
+                var treatmentRule = db.GetData("PHRBNMEDTREATTYP", whereClauses);
 
-                if (phrbne.Count() > 0)
+                if (treatmentRule.Count() > 0)
                 {
-                    string vWageTypeCoverage = phrbne.FirstOrDefault()["WageTypeCoverage"].ToString();
+                    string vWageTypeCoverage = treatmentRule.FirstOrDefault()["WageTypeCoverage"].ToString();
 
 
                     #region Delete ECM
@@ -2141,22 +2141,22 @@ namespace SoldeVex.PriveBex.Business.BN
                         TargetValue = vWageTypeCoverage
                     });
 
-                    var ph = db.GetData("PHRPA0005", whereClauses);
+                    var ecmRows = db.GetData("PHRPA0005", whereClauses);
 
-                    if (ph.Count() > 0)
+                    if (ecmRows.Count() > 0)
                     {
-                        SolreraDataTable dt2 = new SolreraDataTable(db, "PHRPA0005");
-                        dt2.FieldStructure = db.GetTableStructure("PHRPA0005").ToList();
+                        SolreraDataTable dtECM = new SolreraDataTable(db, "PHRPA0005");
+                        dtECM.FieldStructure = db.GetTableStructure("PHRPA0005").ToList();
 
-                        if (dt2.DeleteDataRows != null)
-                            dt2.DeleteDataRows.Clear();
-                        if (dt2.UpdateDataRows != null)
-                            dt2.UpdateDataRows.Clear();
-                        if (dt2.NewDataRows != null)
-                            dt2.NewDataRows.Clear();
+                        if (dtECM.DeleteDataRows != null)
+                            dtECM.DeleteDataRows.Clear();
+                        if (dtECM.UpdateDataRows != null)
+                            dtECM.UpdateDataRows.Clear();
+                        if (dtECM.NewDataRows != null)
+                            dtECM.NewDataRows.Clear();
 
-                        dt2.DeleteDataRows = ph.ToList();
-                        dt2.SaveNonCommit();
+                        dtECM.DeleteDataRows = ecmRows.ToList();
+                        dtECM.SaveNonCommit();
                     }
 
                     #endregion Delete ECM
@@ -2336,11 +2336,11 @@ namespace SoldeVex.PriveBex.Business.BN
                 TargetValue = StartDate
             });
 
-            IEnumerable<Dictionary<string, object>> data3 = db.GetData("PHRPA0003", whereClauses);
+            IEnumerable<Dictionary<string, object>> payrollData = db.GetData("PHRPA0003", whereClauses);
 
             // Failures return an empty list. The result and message are built locally and never
             // returned.
-            if (data3.Count() == 0)
+            if (payrollData.Count() == 0)
             {
                 _errorMessage = Core.Application.Message.GetMessage.Get("PY0001", "");
                 result.success = false;
@@ -2352,12 +2352,12 @@ namespace SoldeVex.PriveBex.Business.BN
             {
                 #region Define param
 
-                Dictionary<string, object> t = data3.FirstOrDefault();
+                Dictionary<string, object> payroll = payrollData.FirstOrDefault();
 
-                string vPayrollType = t["PayrollType"].ToString();
-                string vPayrollArea = t["PayrollArea"].ToString();
-                string vPayrollClass = t["PayrollClass"].ToString();
-                string vPayrollGrade = t["PayrollGrade"].ToString();
+                string vPayrollType = payroll["PayrollType"].ToString();
+                string vPayrollArea = payroll["PayrollArea"].ToString();
+                string vPayrollClass = payroll["PayrollClass"].ToString();
+                string vPayrollGrade = payroll["PayrollGrade"].ToString();
 
                 #endregion Define param
                 whereClauses.Add(new WhereClause
@@ -2366,8 +2366,8 @@ namespace SoldeVex.PriveBex.Business.BN
                     Operator = WhereClauseOperator.Equal,
                     TargetValue = "01"
                 });
-                IEnumerable<Dictionary<string, object>> data = db.GetData("PHRPA0002", whereClauses);
-                if (data.Count() == 0)
+                IEnumerable<Dictionary<string, object>> employeeData = db.GetData("PHRPA0002", whereClauses);
+                if (employeeData.Count() == 0)
                 {
                     _errorMessage = Core.Application.Message.GetMessage.Get("WZEMPNOFOUND", "");
                     result.success = false;
@@ -2376,13 +2376,13 @@ namespace SoldeVex.PriveBex.Business.BN
                 }
                 else
                 {
-                    Dictionary<string, object> t1 = data.FirstOrDefault();
-                    string vCompanyID = t1["CompanyID"].ToString();
+                    Dictionary<string, object> employee = employeeData.FirstOrDefault();
+                    string vCompanyID = employee["CompanyID"].ToString();
 
                     #region "get Family Data"
                     whereClauses.Clear();
-                    IEnumerable<Dictionary<string, object>> data0 = db.GetData("PHRBNMEDTREATPLAF", whereClauses);
-                    data0 = data0.Where(a => a["CompanyID"].ToString() ==
+                    IEnumerable<Dictionary<string, object>> plafondRules = db.GetData("PHRBNMEDTREATPLAF", whereClauses);
+                    plafondRules = plafondRules.Where(a => a["CompanyID"].ToString() ==
                                                     vCompanyID ||
                                                     a["CompanyID"].ToString() == "*")
                                                     .Where(a => a["PayArea"].ToString() ==
@@ -2399,10 +2399,10 @@ namespace SoldeVex.PriveBex.Business.BN
                                                     a["PayGrade"].ToString() == "*");
                     #endregion
 
-                    var tempData010 = data0.Where(a => a["MedicalFamily"].ToString() == "0001");
-                    if (tempData010.Count() > 0)
+                    var employeeRules = plafondRules.Where(a => a["MedicalFamily"].ToString() == "0001");
+                    if (employeeRules.Count() > 0)
                     {
-                        foreach (var item in tempData010)
+                        foreach (var item in employeeRules)
                         {
                             #region Data
 
@@ -2410,7 +2410,7 @@ namespace SoldeVex.PriveBex.Business.BN
                             // PlafondCalculationType "1" means a fixed amount. Example: FixedValue
                             // 500,000 and Number 2 give 1,000,000. Any other type is derived from
                             // wages.
-                            bool isFixValue = item["PlafondCalculationType"].ToString() == "1" ? true : false;
+                            bool isFixValue = item["PlafondCalculationType"].ToString() == "1";
 
                             //Check Insert to plafond Data
                             Dictionary<string, object> itemPlafond = new Dictionary<string, object>();
@@ -2468,9 +2468,9 @@ namespace SoldeVex.PriveBex.Business.BN
                                         TargetValue = vWagetypeBase
                                     });
                                     //Get Cumulative data
-                                    var iData = db.GetData("PHRPYCU0305", whereClauses);
+                                    var cumulation = db.GetData("PHRPYCU0305", whereClauses);
                                     //If Cumulative not found set plafond with value 0
-                                    if (iData.Count() == 0)
+                                    if (cumulation.Count() == 0)
                                     {
                                         itemPlafond.Add("Plafond", vPlafondNominal);
                                         itemPlafond.Add("PlafondRemain", vPlafondNominal);
@@ -2479,9 +2479,9 @@ namespace SoldeVex.PriveBex.Business.BN
                                     }
                                     else
                                     {
-                                        foreach (var i in iData)
+                                        foreach (var wageTypeRow in cumulation)
                                         {
-                                            string vWageType = i["WageType"].ToString();
+                                            string vWageType = wageTypeRow["WageType"].ToString();
 
                                             //Check wagetype history
                                             whereClauses.Clear();
@@ -2510,20 +2510,20 @@ namespace SoldeVex.PriveBex.Business.BN
                                                 TargetValue = vWageType
                                             });
 
-                                            var data1 = db.GetData("PHRPA0004", whereClauses);
+                                            var wageData = db.GetData("PHRPA0004", whereClauses);
 
                                             // Components that are missing for the employee on
                                             // StartDate, or that have no valuation rule, add
                                             // nothing.
-                                            if (data1.Count() == 0)
+                                            if (wageData.Count() == 0)
                                             {
                                                 continue;
                                             }
                                             else
                                             {
-                                                Dictionary<string, object> tempData = data1.FirstOrDefault();
-                                                string vAmount = tempData["Amount"].ToString();
-                                                decimal vNumberTemp = (decimal)tempData["Number"];
+                                                Dictionary<string, object> wage = wageData.FirstOrDefault();
+                                                string vAmount = wage["Amount"].ToString();
+                                                decimal vNumberTemp = (decimal)wage["Number"];
 
                                                 whereClauses.Clear();
                                                 whereClauses.Add(new WhereClause
@@ -2554,8 +2554,8 @@ namespace SoldeVex.PriveBex.Business.BN
                                                 else
                                                 {
                                                     //Get Wagetype Valuation
-                                                    Dictionary<string, object> tempData2 = resultValuation.FirstOrDefault();
-                                                    string vValuation = tempData2["Valuation"].ToString();
+                                                    Dictionary<string, object> valuationRow = resultValuation.FirstOrDefault();
+                                                    string vValuation = valuationRow["Valuation"].ToString();
 
                                                     // Valuation "D" takes the employee's own amount. It
                                                     // is decrypted first when the payroll parameter
@@ -2587,17 +2587,17 @@ namespace SoldeVex.PriveBex.Business.BN
                                                             TargetValue = StartDate
                                                         });
 
-                                                        var resualtPayrollParam = db.GetData("PHRPYCU0307", whereClauses);
+                                                        var resultPayrollParam = db.GetData("PHRPYCU0307", whereClauses);
 
                                                         //If encrypted Data setting is not found, index not found
-                                                        if (resualtPayrollParam.Count() == 0)
+                                                        if (resultPayrollParam.Count() == 0)
                                                         {
                                                             continue;
                                                         }
                                                         else
                                                         {
                                                             //Get Data to get value yes or no for encrypt
-                                                            Dictionary<string, object> parItem = resualtPayrollParam.FirstOrDefault();
+                                                            Dictionary<string, object> parItem = resultPayrollParam.FirstOrDefault();
                                                             string vValue = parItem["Value"].ToString();
 
                                                             decimal vTotal = vValue == "1"
@@ -2630,18 +2630,18 @@ namespace SoldeVex.PriveBex.Business.BN
                                                             Operator = WhereClauseOperator.GreaterThanEqual,
                                                             TargetValue = StartDate
                                                         });
-                                                        var resulTWTMapMasterClass = db.GetData("PHRPYCU0303", whereClauses);
+                                                        var resultWTMapMasterClass = db.GetData("PHRPYCU0303", whereClauses);
                                                         //If Data not found continue for mapping not found
-                                                        if (resulTWTMapMasterClass.Count() == 0)
+                                                        if (resultWTMapMasterClass.Count() == 0)
                                                         {
                                                             continue;
                                                         }
                                                         else
                                                         {
-                                                            Dictionary<string, object> DataMap = resulTWTMapMasterClass.FirstOrDefault();
-                                                            decimal vValueWageamountWaget1 = (decimal)DataMap["Amount"];
-                                                            decimal resat = vNumberTemp * vValueWageamountWaget1;
-                                                            vPlafondNominal = vPlafondNominal + resat;
+                                                            Dictionary<string, object> DataMap = resultWTMapMasterClass.FirstOrDefault();
+                                                            decimal vWageAmount = (decimal)DataMap["Amount"];
+                                                            decimal vTotal = vNumberTemp * vWageAmount;
+                                                            vPlafondNominal = vPlafondNominal + vTotal;
                                                         }
                                                     }
                                                     else if (vValuation == "I2")
@@ -2665,15 +2665,15 @@ namespace SoldeVex.PriveBex.Business.BN
                                                             Operator = WhereClauseOperator.GreaterThanEqual,
                                                             TargetValue = StartDate
                                                         });
-                                                        var resulTWTMapMasterRepeat = db.GetData("PHRPYCU0304", whereClauses);
+                                                        var resultWTMapMasterRepeat = db.GetData("PHRPYCU0304", whereClauses);
                                                         //if mapping table is not found continue for mapping not found
-                                                        if (resulTWTMapMasterRepeat.Count() == 0)
+                                                        if (resultWTMapMasterRepeat.Count() == 0)
                                                         {
                                                             continue;
                                                         }
 
 
-                                                        var temp = resulTWTMapMasterRepeat.Where(a =>
+                                                        var matchingMap = resultWTMapMasterRepeat.Where(a =>
                                                             a["PayrollType"].ToString() == vPayrollType ||
                                                             a["PayrollType"].ToString() == "*")
                                                             .Where(a => a["PayrollArea"].ToString() == vPayrollArea ||
@@ -2683,17 +2683,17 @@ namespace SoldeVex.PriveBex.Business.BN
                                                             .Where(a => a["PayrollGrade"].ToString() == vPayrollGrade ||
                                                             a["PayrollGrade"].ToString() == "*");
 
-                                                        if (temp.Count() == 0)
+                                                        if (matchingMap.Count() == 0)
                                                         {
                                                             continue;
                                                         }
 
-                                                        Dictionary<string, object> DataMapRepeat = temp.FirstOrDefault();
-                                                        decimal vValueWageamountWaget = (decimal)DataMapRepeat["Amount"];
+                                                        Dictionary<string, object> DataMapRepeat = matchingMap.FirstOrDefault();
+                                                        decimal vWageAmount = (decimal)DataMapRepeat["Amount"];
 
 
-                                                        decimal resat = vNumberTemp * vValueWageamountWaget;
-                                                        vPlafondNominal = vPlafondNominal + resat;
+                                                        decimal vTotal = vNumberTemp * vWageAmount;
+                                                        vPlafondNominal = vPlafondNominal + vTotal;
                                                     }
                                                 }
 
@@ -2712,9 +2712,9 @@ namespace SoldeVex.PriveBex.Business.BN
                                 }
                             }
 
-                        } //end loop tempData010
+                        } //end loop employeeRules
 
-                    } //end if rows tempData010
+                    } //end if rows employeeRules
 
                     whereClauses.Clear();
                     whereClauses.Add(new WhereClause
@@ -2735,33 +2735,33 @@ namespace SoldeVex.PriveBex.Business.BN
                         Operator = WhereClauseOperator.GreaterThanEqual,
                         TargetValue = StartDate
                     });
-                    IEnumerable<Dictionary<string, object>> data9 = db.GetData("PHRPA0007", whereClauses);
+                    IEnumerable<Dictionary<string, object>> familyData = db.GetData("PHRPA0007", whereClauses);
 
-                    if (data9.Count() > 0)
+                    if (familyData.Count() > 0)
                     {
 
                         // Family members without a medical family code get no allowance rows.
-                        data9 = data9.Where(a => a["MedicalFamilyCode"].ToString() != "");
+                        familyData = familyData.Where(a => a["MedicalFamilyCode"].ToString() != "");
 
-                        foreach (var item9 in data9)
+                        foreach (var familyMember in familyData)
                         {
 
                             #region "Calculate Plafond of Child"
 
-                            string FamMedCode = item9["MedicalFamilyCode"].ToString();
+                            string FamMedCode = familyMember["MedicalFamilyCode"].ToString();
 
 
 
-                            var tempData = data0.Where(a => a["MedicalFamily"].ToString() == FamMedCode);
+                            var familyRules = plafondRules.Where(a => a["MedicalFamily"].ToString() == FamMedCode);
 
-                            if (tempData.Count() > 0)
+                            if (familyRules.Count() > 0)
                             {
-                                foreach (var item in tempData)
+                                foreach (var item in familyRules)
                                 {
                                     #region declaration
 
                                     string vTreatmentType = item["TreatmentType"].ToString();
-                                    bool isFixValue = item["PlafondCalculationType"].ToString() == "1" ? true : false;
+                                    bool isFixValue = item["PlafondCalculationType"].ToString() == "1";
 
                                     //Check Insert to plafond Data
                                     Dictionary<string, object> itemPlafond = new Dictionary<string, object>();
@@ -2813,9 +2813,9 @@ namespace SoldeVex.PriveBex.Business.BN
                                                 TargetValue = vWagetypeBase
                                             });
 
-                                            var iData = db.GetData("PHRPYCU0305", whereClauses);
+                                            var cumulation = db.GetData("PHRPYCU0305", whereClauses);
 
-                                            if (iData.Count() == 0)
+                                            if (cumulation.Count() == 0)
                                             {
                                                 itemPlafond.Add("Plafond", vPlafondNominal);
                                                 itemPlafond.Add("PlafondRemain", vPlafondNominal);
@@ -2823,9 +2823,9 @@ namespace SoldeVex.PriveBex.Business.BN
                                             }
                                             else
                                             {
-                                                foreach (var i in iData)
+                                                foreach (var wageTypeRow in cumulation)
                                                 {
-                                                    string vWageType = i["WageType"].ToString();
+                                                    string vWageType = wageTypeRow["WageType"].ToString();
 
                                                     //Check wagetype history
                                                     whereClauses.Clear();
@@ -2854,17 +2854,17 @@ namespace SoldeVex.PriveBex.Business.BN
                                                         TargetValue = vWageType
                                                     });
 
-                                                    var data1 = db.GetData("PHRPA0004", whereClauses);
+                                                    var wageData = db.GetData("PHRPA0004", whereClauses);
 
-                                                    if (data1.Count() == 0)
+                                                    if (wageData.Count() == 0)
                                                     {
                                                         continue;
                                                     }
                                                     else
                                                     {
-                                                        Dictionary<string, object> tempData1 = data1.FirstOrDefault();
-                                                        string vAmount = tempData1["Amount"].ToString();
-                                                        decimal vNumberTemp = (decimal)tempData1["Number"];
+                                                        Dictionary<string, object> wage = wageData.FirstOrDefault();
+                                                        string vAmount = wage["Amount"].ToString();
+                                                        decimal vNumberTemp = (decimal)wage["Number"];
 
                                                         whereClauses.Clear();
                                                         whereClauses.Add(new WhereClause
@@ -2895,8 +2895,8 @@ namespace SoldeVex.PriveBex.Business.BN
                                                         else
                                                         {
 
-                                                            Dictionary<string, object> tempData2 = resultValuation.FirstOrDefault();
-                                                            string vValuation = tempData2["Valuation"].ToString();
+                                                            Dictionary<string, object> valuationRow = resultValuation.FirstOrDefault();
+                                                            string vValuation = valuationRow["Valuation"].ToString();
 
                                                             if (vValuation == "D")
                                                             {
@@ -2921,15 +2921,15 @@ namespace SoldeVex.PriveBex.Business.BN
                                                                     TargetValue = StartDate
                                                                 });
 
-                                                                var resualtPayrollParam = db.GetData("PHRPYCU0307", whereClauses);
+                                                                var resultPayrollParam = db.GetData("PHRPYCU0307", whereClauses);
 
-                                                                if (resualtPayrollParam.Count() == 0)
+                                                                if (resultPayrollParam.Count() == 0)
                                                                 {
                                                                     continue;
                                                                 }
                                                                 else
                                                                 {
-                                                                    Dictionary<string, object> parItem = resualtPayrollParam.FirstOrDefault();
+                                                                    Dictionary<string, object> parItem = resultPayrollParam.FirstOrDefault();
                                                                     string vValue = parItem["Value"].ToString();
 
                                                                     decimal vTotal = vValue == "1"
@@ -2962,18 +2962,18 @@ namespace SoldeVex.PriveBex.Business.BN
                                                                     Operator = WhereClauseOperator.GreaterThanEqual,
                                                                     TargetValue = StartDate
                                                                 });
-                                                                var resulTWTMapMasterClass = db.GetData("PHRPYCU0303", whereClauses);
+                                                                var resultWTMapMasterClass = db.GetData("PHRPYCU0303", whereClauses);
                                                                 //If Data not found continue for mapping not found
-                                                                if (resulTWTMapMasterClass.Count() == 0)
+                                                                if (resultWTMapMasterClass.Count() == 0)
                                                                 {
                                                                     continue;
                                                                 }
                                                                 else
                                                                 {
-                                                                    Dictionary<string, object> DataMap = resulTWTMapMasterClass.FirstOrDefault();
-                                                                    decimal vValueWageamountWaget1 = (decimal)DataMap["Amount"];
-                                                                    decimal resat = vNumberTemp * vValueWageamountWaget1;
-                                                                    vPlafondNominal = vPlafondNominal + resat;
+                                                                    Dictionary<string, object> DataMap = resultWTMapMasterClass.FirstOrDefault();
+                                                                    decimal vWageAmount = (decimal)DataMap["Amount"];
+                                                                    decimal vTotal = vNumberTemp * vWageAmount;
+                                                                    vPlafondNominal = vPlafondNominal + vTotal;
                                                                 }
 
                                                             }
@@ -2998,14 +2998,14 @@ namespace SoldeVex.PriveBex.Business.BN
                                                                     Operator = WhereClauseOperator.GreaterThanEqual,
                                                                     TargetValue = StartDate
                                                                 });
-                                                                var resulTWTMapMasterRepeat = db.GetData("PHRPYCU0304", whereClauses);
+                                                                var resultWTMapMasterRepeat = db.GetData("PHRPYCU0304", whereClauses);
                                                                 //if mapping table is not found continue for mapping not found
-                                                                if (resulTWTMapMasterRepeat.Count() == 0)
+                                                                if (resultWTMapMasterRepeat.Count() == 0)
                                                                 {
                                                                     continue;
                                                                 }
 
-                                                                var temp = resulTWTMapMasterRepeat.Where(a => a["PayrollType"].ToString() == vPayrollType ||
+                                                                var matchingMap = resultWTMapMasterRepeat.Where(a => a["PayrollType"].ToString() == vPayrollType ||
                                                                 a["PayrollType"].ToString() == "*")
                                                                 .Where(a => a["PayrollArea"].ToString() == vPayrollArea ||
                                                                 a["PayrollArea"].ToString() == "*")
@@ -3014,17 +3014,17 @@ namespace SoldeVex.PriveBex.Business.BN
                                                                 .Where(a => a["PayrollGrade"].ToString() == vPayrollGrade ||
                                                                 a["PayrollGrade"].ToString() == "*");
 
-                                                                if (temp.Count() == 0)
+                                                                if (matchingMap.Count() == 0)
                                                                 {
                                                                     continue;
                                                                 }
 
-                                                                Dictionary<string, object> DataMapRepeat = temp.FirstOrDefault();
-                                                                decimal vValueWageamountWaget = (decimal)DataMapRepeat["Amount"];
+                                                                Dictionary<string, object> DataMapRepeat = matchingMap.FirstOrDefault();
+                                                                decimal vWageAmount = (decimal)DataMapRepeat["Amount"];
 
 
-                                                                decimal resat = vNumberTemp * vValueWageamountWaget;
-                                                                vPlafondNominal = vPlafondNominal + resat;
+                                                                decimal vTotal = vNumberTemp * vWageAmount;
+                                                                vPlafondNominal = vPlafondNominal + vTotal;
                                                             }
                                                         }
 
@@ -3062,11 +3062,11 @@ namespace SoldeVex.PriveBex.Business.BN
                         });
                         //PlafondCheck
                         IEnumerable<Dictionary<string, object>> plafondCheck = db.GetData("PHRBNMEDTREATTYP", whereClauses);
-                        foreach (var i in plafondCheck)
+                        foreach (var treatmentType in plafondCheck)
                         {
 
                             var tempCheckPlafond = DataPlafond.Where(a =>
-                                                a["TreatmentType"].ToString() == i["TreatmentType"].ToString()
+                                                a["TreatmentType"].ToString() == treatmentType["TreatmentType"].ToString()
                                                 );
 
                             dataNew.AddRange(tempCheckPlafond);
@@ -3107,9 +3107,9 @@ namespace SoldeVex.PriveBex.Business.BN
             #region Declaration
             List<WhereClause> whereClauses = new List<WhereClause>();
             IDatabase db = DatabaseFactory.Create();
-            int z = 0;
+            int balanceReads = 0;
             // This holds the running allowance balance shared across all lines of one call. It is
-            // zero until z marks it as loaded.
+            // zero until balanceReads marks it as loaded.
             decimal balancePlafond = 0;
 
             #endregion Declaration
@@ -3133,7 +3133,7 @@ namespace SoldeVex.PriveBex.Business.BN
                 });
                 // These are the allowance rows for the employee and treatment type across all
                 // periods. The first one supplies the starting balance.
-                IEnumerable<Dictionary<string, object>> data1 = db.GetData("PHRPA0041", whereClauses);
+                IEnumerable<Dictionary<string, object>> plafondRows = db.GetData("PHRPA0041", whereClauses);
 
                 whereClauses.Clear();
                 whereClauses.Add(new WhereClause
@@ -3155,30 +3155,30 @@ namespace SoldeVex.PriveBex.Business.BN
                     TargetValue = StartDate
                 });
 
-                IEnumerable<Dictionary<string, object>> data3 = db.GetData("PHRPA0003", whereClauses);
+                IEnumerable<Dictionary<string, object>> payrollData = db.GetData("PHRPA0003", whereClauses);
 
                 // With no payroll assignment on StartDate, nothing is calculated and every line
                 // keeps its incoming CoverageByCompany.
-                if (data3.Count() == 0)
+                if (payrollData.Count() == 0)
                 {
                     return;
 
                 }
 
-                Dictionary<string, object> t = data3.FirstOrDefault();
+                Dictionary<string, object> payroll = payrollData.FirstOrDefault();
 
-                string vPayrollType = t["PayrollType"].ToString();
-                string vPayrollArea = t["PayrollArea"].ToString();
-                string vPayrollClass = t["PayrollClass"].ToString();
-                string vPayrollGrade = t["PayrollGrade"].ToString();
+                string vPayrollType = payroll["PayrollType"].ToString();
+                string vPayrollArea = payroll["PayrollArea"].ToString();
+                string vPayrollClass = payroll["PayrollClass"].ToString();
+                string vPayrollGrade = payroll["PayrollGrade"].ToString();
 
-                foreach (var item2 in Claim)
+                foreach (var line in Claim)
                 {
 
-                    string vCostType = item2["CostType"].ToString();
+                    string vCostType = line["CostType"].ToString();
                     // TotalAmount must parse as a decimal. A blank or non-numeric value throws,
                     // and the catch passes the error on to the caller.
-                    decimal vCostBySelf = decimal.Parse(item2["TotalAmount"].ToString());
+                    decimal vTotalAmount = decimal.Parse(line["TotalAmount"].ToString());
 
                     whereClauses.Clear();
                     whereClauses.Add(new WhereClause
@@ -3212,18 +3212,18 @@ namespace SoldeVex.PriveBex.Business.BN
                         TargetValue = StartDate
                     });
 
-                    IEnumerable<Dictionary<string, object>> data0 = db.GetData("PHRBNMEDTREATCOVER", whereClauses);
+                    IEnumerable<Dictionary<string, object>> coverRules = db.GetData("PHRBNMEDTREATCOVER", whereClauses);
 
                     // When no coverage rule exists for this cost type, family and date, the
                     // company pays nothing for the line.
-                    if (data0.Count() == 0)
+                    if (coverRules.Count() == 0)
                     {
 
-                        item2["CoverageByCompany"] = 0;
+                        line["CoverageByCompany"] = 0;
                         continue;
                     }
 
-                    data0 = data0
+                    coverRules = coverRules
                        .Where(a => a["PayType"].ToString() ==
                                        vPayrollType ||
                                        a["PayType"].ToString() == "*")
@@ -3239,37 +3239,37 @@ namespace SoldeVex.PriveBex.Business.BN
 
                     // The payroll filters can remove every row here. The line then has no rule
                     // either, and the company pays nothing for it.
-                    Dictionary<string, object> item1 = data0.FirstOrDefault();
-                    if (item1 == null)
+                    Dictionary<string, object> coverRule = coverRules.FirstOrDefault();
+                    if (coverRule == null)
                     {
-                        item2["CoverageByCompany"] = 0;
+                        line["CoverageByCompany"] = 0;
                         continue;
                     }
 
-                    decimal vCostBySelfCalculate = decimal.Parse(item1["CovCompanyInLimit"].ToString());
-                    decimal vCostByCompanyCalculate = decimal.Parse(item1["CovCompanyOverLimit"].ToString());
-                    decimal vTransactionLimit = decimal.Parse(item1["TransactionLimit"].ToString());
-                    decimal vTransactionFrequency = decimal.Parse(item1["TransactionFrequency"].ToString());
+                    decimal vCovCompanyInLimit = decimal.Parse(coverRule["CovCompanyInLimit"].ToString());
+                    decimal vCovCompanyOverLimit = decimal.Parse(coverRule["CovCompanyOverLimit"].ToString());
+                    decimal vTransactionLimit = decimal.Parse(coverRule["TransactionLimit"].ToString());
+                    decimal vTransactionFrequency = decimal.Parse(coverRule["TransactionFrequency"].ToString());
                     // TransactionPeriod is read as a number of days. When it is nonzero, the claim
                     // count covers only a window reaching back from StartDate. When it is zero,
                     // the count covers every claim of this treatment type.
-                    decimal vTransactionPeriod = decimal.Parse(item1["TransactionPeriod"].ToString());
+                    decimal vTransactionPeriod = decimal.Parse(coverRule["TransactionPeriod"].ToString());
 
 
                     // A frequency of zero means unlimited, so the counting queries are skipped.
                     if (vTransactionFrequency != 0)
                     {
-                        int vf = 0;
+                        int vUsed = 0;
                         if (vTransactionPeriod != 0)
                         {
                             double vPeriod = 0;
                             double.TryParse(vTransactionPeriod.ToString(), out vPeriod);
-                            DateTime tempStartDate = DateConverter.Instance.DateStrDB8ToDatetime(StartDate);
+                            DateTime startDate = DateConverter.Instance.DateStrDB8ToDatetime(StartDate);
                             // Example: a StartDate of 20240209 with a period of 30 gives a window
                             // edge of 20240110. Headers starting on or after that date and ending
                             // by EndDate are counted.
-                            DateTime tempEndDate = tempStartDate.AddDays(-vPeriod);
-                            string tempDateEnd = DateConverter.Instance.DatetimeToDateStrDB8(tempEndDate);
+                            DateTime windowStart = startDate.AddDays(-vPeriod);
+                            string vWindowStart = DateConverter.Instance.DatetimeToDateStrDB8(windowStart);
 
                             whereClauses.Clear();
 
@@ -3289,7 +3289,7 @@ namespace SoldeVex.PriveBex.Business.BN
                             {
                                 FieldName = "StartDate",
                                 Operator = WhereClauseOperator.GreaterThanEqual,
-                                TargetValue = tempDateEnd
+                                TargetValue = vWindowStart
                             });
                             whereClauses.Add(new WhereClause
                             {
@@ -3297,9 +3297,9 @@ namespace SoldeVex.PriveBex.Business.BN
                                 Operator = WhereClauseOperator.LessThanEqual,
                                 TargetValue = EndDate
                             });
-                            IEnumerable<Dictionary<string, object>> data00 = db.GetData("PHRPA0042", whereClauses);
+                            IEnumerable<Dictionary<string, object>> claimHeaders = db.GetData("PHRPA0042", whereClauses);
 
-                            foreach (var items in data00)
+                            foreach (var claimHeader in claimHeaders)
                             {
                                 whereClauses.Clear();
                                 whereClauses.Add(new WhereClause
@@ -3312,7 +3312,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                 {
                                     FieldName = "HeaderSequence",
                                     Operator = WhereClauseOperator.Equal,
-                                    TargetValue = (int)items["HeaderSequence"]
+                                    TargetValue = (int)claimHeader["HeaderSequence"]
                                 });
                                 whereClauses.Add(new WhereClause
                                 {
@@ -3324,7 +3324,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                 {
                                     FieldName = "StartDate",
                                     Operator = WhereClauseOperator.GreaterThanEqual,
-                                    TargetValue = tempDateEnd
+                                    TargetValue = vWindowStart
                                 });
                                 whereClauses.Add(new WhereClause
                                 {
@@ -3332,8 +3332,8 @@ namespace SoldeVex.PriveBex.Business.BN
                                     Operator = WhereClauseOperator.LessThanEqual,
                                     TargetValue = EndDate
                                 });
-                                IEnumerable<Dictionary<string, object>> data00Dtl = db.GetData("PHRPA0043", whereClauses);
-                                vf = vf + data00Dtl.Count();
+                                IEnumerable<Dictionary<string, object>> claimLines = db.GetData("PHRPA0043", whereClauses);
+                                vUsed = vUsed + claimLines.Count();
                             }
                         }
                         else
@@ -3351,9 +3351,9 @@ namespace SoldeVex.PriveBex.Business.BN
                                 Operator = WhereClauseOperator.Equal,
                                 TargetValue = TreatmentType
                             });
-                            IEnumerable<Dictionary<string, object>> data00 = db.GetData("PHRPA0042", whereClauses);
+                            IEnumerable<Dictionary<string, object>> claimHeaders = db.GetData("PHRPA0042", whereClauses);
 
-                            foreach (var items in data00)
+                            foreach (var claimHeader in claimHeaders)
                             {
                                 whereClauses.Clear();
                                 whereClauses.Add(new WhereClause
@@ -3366,7 +3366,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                 {
                                     FieldName = "HeaderSequence",
                                     Operator = WhereClauseOperator.Equal,
-                                    TargetValue = (int)items["HeaderSequence"]
+                                    TargetValue = (int)claimHeader["HeaderSequence"]
                                 });
                                 whereClauses.Add(new WhereClause
                                 {
@@ -3375,15 +3375,15 @@ namespace SoldeVex.PriveBex.Business.BN
                                     TargetValue = vCostType
                                 });
 
-                                IEnumerable<Dictionary<string, object>> data00Dtl = db.GetData("PHRPA0043", whereClauses);
-                                vf = vf + data00Dtl.Count();
+                                IEnumerable<Dictionary<string, object>> claimLines = db.GetData("PHRPA0043", whereClauses);
+                                vUsed = vUsed + claimLines.Count();
                             }
                         }
 
                         // Lines whose counted uses already exceed TransactionFrequency are
                         // skipped. They keep whatever CoverageByCompany they arrived with, because
                         // nothing is written to them here.
-                        if (vf > vTransactionFrequency)
+                        if (vUsed > vTransactionFrequency)
                         {
                             continue;
                         }
@@ -3394,28 +3394,28 @@ namespace SoldeVex.PriveBex.Business.BN
                     // (no limit), and CovCompanyOverLimit at or above it. Example: TotalAmount
                     // 400, limit 1000 and 80% gives 320. TotalAmount 1500, limit 1000 and 50%
                     // gives 500, always based on the limit, not on the amount.
-                    if (vCostBySelf < vTransactionLimit || vTransactionLimit == 0)
+                    if (vTotalAmount < vTransactionLimit || vTransactionLimit == 0)
                     {
-                        decimal resultPrice = vCostBySelf * (vCostBySelfCalculate / 100);
+                        decimal resultPrice = vTotalAmount * (vCovCompanyInLimit / 100);
 
 
-                        if (data1.Count() == 0)
+                        if (plafondRows.Count() == 0)
                         {
-                            item2["CoverageByCompany"] = resultPrice;
+                            line["CoverageByCompany"] = resultPrice;
                             continue;
                         }
                         else
                         {
-                            Dictionary<string, object> tempPlafond = data1.FirstOrDefault();
+                            Dictionary<string, object> plafondRow = plafondRows.FirstOrDefault();
 
                             // The remaining balance is read from the first allowance row only
                             // once, on the first line that reaches here. Later lines draw down the
                             // running balancePlafond, so line order in Claim decides which lines
                             // get paid in full.
-                            if (z == 0)
+                            if (balanceReads == 0)
                             {
-                                balancePlafond = (decimal)tempPlafond["PlafondRemain"];
-                                z = z + 1;
+                                balancePlafond = (decimal)plafondRow["PlafondRemain"];
+                                balanceReads = balanceReads + 1;
                             }
 
 
@@ -3424,7 +3424,7 @@ namespace SoldeVex.PriveBex.Business.BN
                             // 320 gives coverage 100.
                             if (balancePlafond < resultPrice)
                             {
-                                item2["CoverageByCompany"] = balancePlafond;
+                                line["CoverageByCompany"] = balancePlafond;
 
                                 // A balance already at zero is left at zero, so every later line
                                 // in the batch gets zero coverage.
@@ -3439,7 +3439,7 @@ namespace SoldeVex.PriveBex.Business.BN
                             {
 
                                 balancePlafond = balancePlafond - resultPrice;
-                                item2["CoverageByCompany"] = resultPrice;
+                                line["CoverageByCompany"] = resultPrice;
 
                             }
 
@@ -3450,21 +3450,21 @@ namespace SoldeVex.PriveBex.Business.BN
                     else
                     {
 
-                        decimal resultPrice = vTransactionLimit * (vCostByCompanyCalculate / 100);
+                        decimal resultPrice = vTransactionLimit * (vCovCompanyOverLimit / 100);
 
-                        if (data1.Count() == 0)
+                        if (plafondRows.Count() == 0)
                         {
-                            item2["CoverageByCompany"] = resultPrice;
+                            line["CoverageByCompany"] = resultPrice;
                             continue;
                         }
                         else
                         {
-                            Dictionary<string, object> tempPlafond = data1.FirstOrDefault();
+                            Dictionary<string, object> plafondRow = plafondRows.FirstOrDefault();
 
-                            if (z == 0)
+                            if (balanceReads == 0)
                             {
-                                balancePlafond = (decimal)tempPlafond["PlafondRemain"];
-                                z = z + 1;
+                                balancePlafond = (decimal)plafondRow["PlafondRemain"];
+                                balanceReads = balanceReads + 1;
                             }
 
 
@@ -3472,7 +3472,7 @@ namespace SoldeVex.PriveBex.Business.BN
                             // applied to the over-limit price.
                             if (balancePlafond < resultPrice)
                             {
-                                item2["CoverageByCompany"] = balancePlafond;
+                                line["CoverageByCompany"] = balancePlafond;
 
                                 if (balancePlafond != 0)
                                     balancePlafond = balancePlafond - resultPrice;
@@ -3487,7 +3487,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                 balancePlafond = balancePlafond - resultPrice;
 
 
-                                item2["CoverageByCompany"] = resultPrice;
+                                line["CoverageByCompany"] = resultPrice;
 
                             }
 
@@ -3530,13 +3530,13 @@ namespace SoldeVex.PriveBex.Business.BN
             string vMedicalFamily = headerEntity["MedicalFamily"].ToString();
             string vSolreraScheduleDate = headerEntity["StartDate"].ToString();
 
-            decimal newCostBySelf = 0;
+            decimal newCoverage = 0;
 
             List<WhereClause> whereClauses = new List<WhereClause>();
 
             #endregion Declaration
 
-            #region data1
+            #region payrollData
 
             whereClauses.Clear();
 
@@ -3560,14 +3560,14 @@ namespace SoldeVex.PriveBex.Business.BN
                 TargetValue = vSolreraScheduleDate
             });
 
-            IEnumerable<Dictionary<string, object>> data2 = db.GetData("PHRPA0003", whereClauses);
+            IEnumerable<Dictionary<string, object>> payrollData = db.GetData("PHRPA0003", whereClauses);
 
-            if (data2.Count() == 0)
+            if (payrollData.Count() == 0)
             {
                 return;
             }
 
-            #endregion data1
+            #endregion payrollData
 
 
             if (detail.Count() > 0)
@@ -3606,16 +3606,16 @@ namespace SoldeVex.PriveBex.Business.BN
                 {
                     item["EmployeeID"] = vEmployeeID;
                     // A new line counts in full, a line already stored only by its change.
-                    newCostBySelf = newCostBySelf + decimal.Parse(item["CoverageByCompany"].ToString())
+                    newCoverage = newCoverage + decimal.Parse(item["CoverageByCompany"].ToString())
                         - existingData.Where(r => r["Sequence"].ToString() == item["Sequence"].ToString()).Sum(r => decimal.Parse(r["CoverageByCompany"].ToString()));
                 }
 
                 foreach (var item in detail)
                 {
-                    int chckDt = (from r in existingData
+                    int matchCount = (from r in existingData
                                   where r["Sequence"].ToString() == item["Sequence"].ToString()
                                   select r).Count();
-                    if (chckDt == 0)
+                    if (matchCount == 0)
                     {
                         addDetail.Add(item);
                     }
@@ -3623,15 +3623,15 @@ namespace SoldeVex.PriveBex.Business.BN
 
                 if (existingData.Count() > detail.Count() - addDetail.Count())
                 {
-                    foreach (var i in existingData)
+                    foreach (var stored in existingData)
                     {
-                        int chkDt = (from r in detail
-                                     where r["Sequence"].ToString() == i["Sequence"].ToString()
+                        int matchCount = (from r in detail
+                                     where r["Sequence"].ToString() == stored["Sequence"].ToString()
                                      select r).Count();
-                        if (chkDt == 0)
+                        if (matchCount == 0)
                         {
-                            delDetail.Add(i);
-                            newCostBySelf = newCostBySelf - decimal.Parse(i["CoverageByCompany"].ToString());
+                            delDetail.Add(stored);
+                            newCoverage = newCoverage - decimal.Parse(stored["CoverageByCompany"].ToString());
                         }
                     }
                 }
@@ -3671,36 +3671,36 @@ namespace SoldeVex.PriveBex.Business.BN
                     if (DataTable.NewDataRows != null)
                         DataTable.NewDataRows.Clear();
 
-                    foreach (var item1 in updateData)
+                    foreach (var row in updateData)
                     {
                         Func<Dictionary<string, object>, bool> query1 = null;
 
                         #region update
 
-                        if (item1.ContainsKey("ChangeBy"))
+                        if (row.ContainsKey("ChangeBy"))
                         {
-                            item1["ChangeBy"] = user.UserName;
+                            row["ChangeBy"] = user.UserName;
                         }
 
-                        if (item1.ContainsKey("ChangeDate"))
+                        if (row.ContainsKey("ChangeDate"))
                         {
-                            item1["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
+                            row["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                         }
 
                         #endregion update
 
                         #region delete status true
 
-                        decimal vCostBySelf =
-                            item1.Where(a => a.Key == "CoverageByCompany").Count() > 0
-                                    ? decimal.Parse(item1["CoverageByCompany"].ToString())
+                        decimal vCoverageByCompany =
+                            row.Where(a => a.Key == "CoverageByCompany").Count() > 0
+                                    ? decimal.Parse(row["CoverageByCompany"].ToString())
                                     : 0;
 
                         query1 =
-                           x => x["Sequence"].ToString() == item1["Sequence"].ToString();
+                           x => x["Sequence"].ToString() == row["Sequence"].ToString();
 
-                        decimal vCostBeforeDel = Convert.ToDecimal(existingData.First(query1)["CoverageByCompany"].ToString());
-                        decimal resetCostBySelf = vCostBeforeDel - vCostBySelf;
+                        decimal vCoverageBefore = Convert.ToDecimal(existingData.First(query1)["CoverageByCompany"].ToString());
+                        decimal resetCoverage = vCoverageBefore - vCoverageByCompany;
 
                         #endregion delete status true
                     }
@@ -3724,36 +3724,36 @@ namespace SoldeVex.PriveBex.Business.BN
                         DataTable.NewDataRows.Clear();
 
                     #region addData
-                    foreach (var _data in addDetail)
+                    foreach (var row in addDetail)
                     {
-                        if (_data.ContainsKey("EmployeeID"))
+                        if (row.ContainsKey("EmployeeID"))
                         {
-                            _data["EmployeeID"] = headerEntity["EmployeeID"].ToString();
+                            row["EmployeeID"] = headerEntity["EmployeeID"].ToString();
                         }
 
-                        if (_data.ContainsKey("HeaderSequence"))
+                        if (row.ContainsKey("HeaderSequence"))
                         {
-                            _data["HeaderSequence"] = HeaderSeq;
+                            row["HeaderSequence"] = HeaderSeq;
                         }
 
-                        if (_data.ContainsKey("CreateBy"))
+                        if (row.ContainsKey("CreateBy"))
                         {
-                            _data["CreateBy"] = user.UserName;
+                            row["CreateBy"] = user.UserName;
                         }
 
-                        if (_data.ContainsKey("CreateDate"))
+                        if (row.ContainsKey("CreateDate"))
                         {
-                            _data["CreateDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
+                            row["CreateDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                         }
 
-                        if (_data.ContainsKey("ChangeBy"))
+                        if (row.ContainsKey("ChangeBy"))
                         {
-                            _data["ChangeBy"] = user.UserName;
+                            row["ChangeBy"] = user.UserName;
                         }
 
-                        if (_data.ContainsKey("ChangeDate"))
+                        if (row.ContainsKey("ChangeDate"))
                         {
-                            _data["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
+                            row["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                         }
                     }
                     #endregion addData
@@ -3766,50 +3766,50 @@ namespace SoldeVex.PriveBex.Business.BN
 
                 #region Plafond
 
-                Dictionary<string, object> tempRemainPlafond1 = GetPlafondMedical(db,
+                Dictionary<string, object> masterPlafondData = GetPlafondMedical(db,
                    vEmployeeID,
                    vInvoiceDate,
                    vTreatmentType,
                    vMedicalFamily).FirstOrDefault();
 
-                if (tempRemainPlafond1 != null)
+                if (masterPlafondData != null)
                 {
 
                     List<Dictionary<string, object>> updatePlf = new List<Dictionary<string, object>>();
 
-                    decimal vBalancePlafond = decimal.Parse(tempRemainPlafond1["PlafondRemain"].ToString());
+                    decimal vBalancePlafond = decimal.Parse(masterPlafondData["PlafondRemain"].ToString());
 
 
                     decimal vPlafondUsed = 0;
 
-                    decimal newBalPlafond = vBalancePlafond - newCostBySelf;
-                    vPlafondUsed = decimal.Parse(tempRemainPlafond1["Plafond"].ToString()) - newBalPlafond;
+                    decimal newBalPlafond = vBalancePlafond - newCoverage;
+                    vPlafondUsed = decimal.Parse(masterPlafondData["Plafond"].ToString()) - newBalPlafond;
 
                     // The remaining balance never goes below zero. When it would, used is set to
                     // the full Plafond.
                     if (newBalPlafond < 0)
                     {
                         newBalPlafond = 0;
-                        vPlafondUsed = decimal.Parse(tempRemainPlafond1["Plafond"].ToString());
+                        vPlafondUsed = decimal.Parse(masterPlafondData["Plafond"].ToString());
                     }
 
-                    tempRemainPlafond1["PlafondRemain"] = newBalPlafond;
-                    tempRemainPlafond1["PlafondUsed"] = vPlafondUsed;
+                    masterPlafondData["PlafondRemain"] = newBalPlafond;
+                    masterPlafondData["PlafondUsed"] = vPlafondUsed;
 
 
-                    updatePlf.Add(tempRemainPlafond1);
+                    updatePlf.Add(masterPlafondData);
 
-                    SolreraDataTable dt4 = new SolreraDataTable(db, "PHRPA0041");
-                    dt4.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
+                    SolreraDataTable dtPlafond = new SolreraDataTable(db, "PHRPA0041");
+                    dtPlafond.FieldStructure = db.GetTableStructure("PHRPA0041").ToList();
 
-                    if (dt4.DeleteDataRows != null)
-                        dt4.DeleteDataRows.Clear();
-                    if (dt4.UpdateDataRows != null)
-                        dt4.UpdateDataRows.Clear();
-                    if (dt4.NewDataRows != null)
-                        dt4.NewDataRows.Clear();
-                    dt4.UpdateDataRows = updatePlf.ToList();
-                    dt4.SaveNonCommit();
+                    if (dtPlafond.DeleteDataRows != null)
+                        dtPlafond.DeleteDataRows.Clear();
+                    if (dtPlafond.UpdateDataRows != null)
+                        dtPlafond.UpdateDataRows.Clear();
+                    if (dtPlafond.NewDataRows != null)
+                        dtPlafond.NewDataRows.Clear();
+                    dtPlafond.UpdateDataRows = updatePlf.ToList();
+                    dtPlafond.SaveNonCommit();
 
                 }
 
@@ -3837,10 +3837,10 @@ namespace SoldeVex.PriveBex.Business.BN
 
             IDatabase db = DatabaseFactory.Create();
             List<WhereClause> whereClauses = new List<WhereClause>();
-            List<Dictionary<string, object>> result2 = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> allowedLines = new List<Dictionary<string, object>>();
             try
             {
-                string message1 = "";
+                string overCostTypes = "";
                 string message = "";
 
                 #region Get Payroll Data
@@ -3858,47 +3858,47 @@ namespace SoldeVex.PriveBex.Business.BN
                   AND md2.StartDate <= '" + EscapeSqlValue(StartDate) + @"'
                   AND md2.EndDate >= '" + EscapeSqlValue(StartDate) + @"'";
 
-                var dtg = db.GetDataDictionaryByQuery(queryMedBenType, ref message);
+                var payrollData = db.GetDataDictionaryByQuery(queryMedBenType, ref message);
 
                 #endregion Get Payroll Data 
-                if (dtg.Count() > 0)
+                if (payrollData.Count() > 0)
                 {
 
-                    Dictionary<string, object> dtg1 = dtg.FirstOrDefault();
+                    Dictionary<string, object> payroll = payrollData.FirstOrDefault();
 
 
                     string tempQuery = @"SELECT  *
         FROM    dbo.PHRBNMEDTREATCOVER AS p WITH ( NOLOCK )
         WHERE   ( p.CompanyID = '*'
-                  OR p.CompanyID = '" + EscapeSqlValue(dtg1["CompanyID"]) + @"'
+                  OR p.CompanyID = '" + EscapeSqlValue(payroll["CompanyID"]) + @"'
                 )
-                AND (p.PayArea='*' OR p.PayArea='" + EscapeSqlValue(dtg1["PayrollArea"]) + @"')
-                AND (p.PayType ='*' OR p.PayType ='" + EscapeSqlValue(dtg1["PayrollType"]) + @"')
-                AND (p.PayClass='*' OR p.PayClass='" + EscapeSqlValue(dtg1["PayrollClass"]) + @"')
-                AND (p.PayGrade='*' OR p.PayGrade='" + EscapeSqlValue(dtg1["PayrollGrade"]) + @"')
+                AND (p.PayArea='*' OR p.PayArea='" + EscapeSqlValue(payroll["PayrollArea"]) + @"')
+                AND (p.PayType ='*' OR p.PayType ='" + EscapeSqlValue(payroll["PayrollType"]) + @"')
+                AND (p.PayClass='*' OR p.PayClass='" + EscapeSqlValue(payroll["PayrollClass"]) + @"')
+                AND (p.PayGrade='*' OR p.PayGrade='" + EscapeSqlValue(payroll["PayrollGrade"]) + @"')
                 AND (p.TreatmentType IN ('" + EscapeSqlValue(TreatmentType) + @"'))
                AND (p.MedicalFamily IN ('"
                + EscapeSqlValue(MedicalFamily) + "'))";
 
-                    var data = db.GetDataDictionaryByQuery(tempQuery, ref message);
-                    if (data.Count() > 0)
+                    var coverRules = db.GetDataDictionaryByQuery(tempQuery, ref message);
+                    if (coverRules.Count() > 0)
                     {
-                        foreach (var itemData in data)
+                        foreach (var coverRule in coverRules)
                         {
                             int vTransactionFrequency = 0;
-                            if (itemData["TransactionFrequency"].ToString() != "")
-                                vTransactionFrequency = int.Parse(itemData["TransactionFrequency"].ToString());
+                            if (coverRule["TransactionFrequency"].ToString() != "")
+                                vTransactionFrequency = int.Parse(coverRule["TransactionFrequency"].ToString());
 
                             if (vTransactionFrequency != 0)
                             {
                                 double vTransactionPeriod = 0;
-                                double.TryParse(itemData["TransactionPeriod"].ToString(), out vTransactionPeriod);
+                                double.TryParse(coverRule["TransactionPeriod"].ToString(), out vTransactionPeriod);
 
                                 // The look-back window is TransactionPeriod + 1 days before
                                 // StartDate. Example: a period of 30 from 20240131 gives 20231231.
                                 DateTime pastDate = DateConverter.Instance.DateStrDB8ToDatetime(StartDate).AddDays(-vTransactionPeriod - 1);
 
-                                var tempDate = DateConverter.Instance.DatetimeToDateStrDB8(pastDate);
+                                var vPastDate = DateConverter.Instance.DatetimeToDateStrDB8(pastDate);
 
                                 #region GetMedical Value
                                 whereClauses.Clear();
@@ -3908,9 +3908,9 @@ namespace SoldeVex.PriveBex.Business.BN
                                     Operator = WhereClauseOperator.Equal,
                                     TargetValue = "PHRBNMED_CLAIM_REJECT"
                                 });
-                                var PCMEPGENPARAM = db.GetData("PCMEPGENPARAM", whereClauses);
+                                var genParam = db.GetData("PCMEPGENPARAM", whereClauses);
 
-                                string value1 = PCMEPGENPARAM.FirstOrDefault()["Value1"].ToString();
+                                string value1 = genParam.FirstOrDefault()["Value1"].ToString();
 
                                 #endregion GetMedical Value
 
@@ -3926,7 +3926,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                 {
                                     FieldName = "StartDate",
                                     Operator = WhereClauseOperator.GreaterThanEqual,
-                                    TargetValue = tempDate
+                                    TargetValue = vPastDate
                                 });
 
                                 whereClauses.Add(new WhereClause
@@ -3945,15 +3945,15 @@ namespace SoldeVex.PriveBex.Business.BN
                                         TargetValue = rejectStatus
                                     });
 
-                                var Header = db.GetData("phrpa0042", whereClauses);
+                                var windowHeaders = db.GetData("phrpa0042", whereClauses);
 
-                                IEnumerable<Dictionary<string, object>> q1 = new List<Dictionary<string, object>>();
-                                IEnumerable<Dictionary<string, object>> Detail = new List<Dictionary<string, object>>();
+                                IEnumerable<Dictionary<string, object>> countedLines = new List<Dictionary<string, object>>();
+                                IEnumerable<Dictionary<string, object>> currentHeaders = new List<Dictionary<string, object>>();
 
-                                bool isActive = true;
+                                bool noneInWindow = true;
                                 // When no claims fall in the window, the claims covering StartDate
                                 // are counted instead.
-                                if (Header.Count() == 0)
+                                if (windowHeaders.Count() == 0)
                                 {
                                     whereClauses.Clear();
                                     whereClauses.Add(new WhereClause
@@ -3985,92 +3985,92 @@ namespace SoldeVex.PriveBex.Business.BN
                                             TargetValue = rejectStatus
                                         });
 
-                                    Detail = db.GetData("phrpa0042", whereClauses);
+                                    currentHeaders = db.GetData("phrpa0042", whereClauses);
                                 }
                                 else
                                 {
-                                    isActive = false;
+                                    noneInWindow = false;
                                 }
 
-                                if (isActive == true)
+                                if (noneInWindow == true)
                                 {
-                                    string newDat = "";
+                                    string headerList = "";
                                     int HeadCount = 0;
-                                    foreach (var _data2 in Detail)
+                                    foreach (var header in currentHeaders)
                                     {
                                         if (HeadCount == 0)
                                         {
 
-                                            newDat = "'" + EscapeSqlValue(_data2["HeaderSequence"]) + "'";
+                                            headerList = "'" + EscapeSqlValue(header["HeaderSequence"]) + "'";
 
                                         }
                                         else
                                         {
 
-                                            newDat = newDat + ",'" + EscapeSqlValue(_data2["HeaderSequence"]) + "'";
+                                            headerList = headerList + ",'" + EscapeSqlValue(header["HeaderSequence"]) + "'";
 
                                         }
 
                                         HeadCount++;
                                     }
 
-                                    if (newDat != "")
+                                    if (headerList != "")
                                     {
-                                        string Detail1 = " SELECT * FROM phrpa0043 where HeaderSequence IN (" + newDat + ")  AND EmployeeID=" + "'" + EscapeSqlValue(EmployeeID) + "'";
-                                        q1 = db.GetDataDictionaryByQuery(Detail1, ref message);
+                                        string lineQuery = " SELECT * FROM phrpa0043 where HeaderSequence IN (" + headerList + ")  AND EmployeeID=" + "'" + EscapeSqlValue(EmployeeID) + "'";
+                                        countedLines = db.GetDataDictionaryByQuery(lineQuery, ref message);
                                     }
                                 }
                                 else
                                 {
-                                    string newDat = "";
+                                    string headerList = "";
                                     int HeadCount = 0;
-                                    foreach (var _data2 in Header)
+                                    foreach (var header in windowHeaders)
                                     {
                                         if (HeadCount == 0)
                                         {
 
-                                            newDat = "'" + EscapeSqlValue(_data2["HeaderSequence"]) + "'";
+                                            headerList = "'" + EscapeSqlValue(header["HeaderSequence"]) + "'";
 
                                         }
                                         else
                                         {
 
-                                            newDat = newDat + ",'" + EscapeSqlValue(_data2["HeaderSequence"]) + "'";
+                                            headerList = headerList + ",'" + EscapeSqlValue(header["HeaderSequence"]) + "'";
 
                                         }
 
                                         HeadCount++;
                                     }
 
-                                    string Detail1 = " SELECT * FROM phrpa0043 where HeaderSequence IN (" + newDat + ")  AND EmployeeID=" + "'" + EscapeSqlValue(EmployeeID) + "'";
-                                    q1 = db.GetDataDictionaryByQuery(Detail1, ref message);
+                                    string lineQuery = " SELECT * FROM phrpa0043 where HeaderSequence IN (" + headerList + ")  AND EmployeeID=" + "'" + EscapeSqlValue(EmployeeID) + "'";
+                                    countedLines = db.GetDataDictionaryByQuery(lineQuery, ref message);
                                 }
 
-                                var needle = DataCostType.AsParallel().Where(x => x["CostType"].ToString() == itemData["CostType"].ToString()).Select(x => x);
+                                var matchingLines = DataCostType.AsParallel().Where(x => x["CostType"].ToString() == coverRule["CostType"].ToString()).Select(x => x);
 
-                                var DTlCount = q1.Where(x => x["CostType"].ToString() == itemData["CostType"].ToString()).Select(x => x).Count();
+                                var usedCount = countedLines.Where(x => x["CostType"].ToString() == coverRule["CostType"].ToString()).Select(x => x).Count();
 
                                 // Action "0" checks every line against the limit. Otherwise, lines
                                 // that already have a HeaderSequence are always kept and counted,
                                 // so editing a saved claim does not refuse its own lines.
                                 if (Action == "0")
                                 {
-                                    foreach (var item1 in needle)
+                                    foreach (var line in matchingLines)
                                     {
                                         // Example: a frequency of 2 with one prior use allows the
                                         // first matching line and refuses the second.
-                                        if (DTlCount < vTransactionFrequency)
+                                        if (usedCount < vTransactionFrequency)
                                         {
-                                            DTlCount = DTlCount + 1;
-                                            result2.Add(item1);
+                                            usedCount = usedCount + 1;
+                                            allowedLines.Add(line);
                                         }
                                         else
                                         {
-                                            string CostTypeQuery = "SELECT * FROM dbo.PHRBNMEDCOSTYP WHERE CostType='" + EscapeSqlValue(item1["CostType"].ToString()) + "'";
+                                            string CostTypeQuery = "SELECT * FROM dbo.PHRBNMEDCOSTYP WHERE CostType='" + EscapeSqlValue(line["CostType"].ToString()) + "'";
 
-                                            var a = db.GetDataDictionaryByQuery(CostTypeQuery, ref message).FirstOrDefault();
+                                            var costType = db.GetDataDictionaryByQuery(CostTypeQuery, ref message).FirstOrDefault();
 
-                                            message1 = message1 + "," + a["CostTypeDesc"];
+                                            overCostTypes = overCostTypes + "," + costType["CostTypeDesc"];
 
                                         }
 
@@ -4081,32 +4081,32 @@ namespace SoldeVex.PriveBex.Business.BN
                                 else
                                 {
 
-                                    foreach (var item1 in needle)
+                                    foreach (var line in matchingLines)
                                     {
-                                        var cekdata = item1["HeaderSequence"].ToString();
+                                        var vHeaderSequence = line["HeaderSequence"].ToString();
 
-                                        if (cekdata == "")
+                                        if (vHeaderSequence == "")
                                         {
-                                            if (DTlCount < vTransactionFrequency)
+                                            if (usedCount < vTransactionFrequency)
                                             {
-                                                DTlCount = DTlCount + 1;
-                                                result2.Add(item1);
+                                                usedCount = usedCount + 1;
+                                                allowedLines.Add(line);
                                             }
                                             else
                                             {
 
-                                                string CostTypeQuery = "SELECT * FROM dbo.PHRBNMEDCOSTYP WHERE CostType='" + EscapeSqlValue(item1["CostType"].ToString()) + "'";
+                                                string CostTypeQuery = "SELECT * FROM dbo.PHRBNMEDCOSTYP WHERE CostType='" + EscapeSqlValue(line["CostType"].ToString()) + "'";
 
-                                                var a = db.GetDataDictionaryByQuery(CostTypeQuery, ref message).FirstOrDefault();
+                                                var costType = db.GetDataDictionaryByQuery(CostTypeQuery, ref message).FirstOrDefault();
 
-                                                message1 = message1 + "," + a["CostTypeDesc"];
+                                                overCostTypes = overCostTypes + "," + costType["CostTypeDesc"];
                                             }
 
                                         }
                                         else
                                         {
-                                            result2.Add(item1);
-                                            DTlCount = DTlCount + 1;
+                                            allowedLines.Add(line);
+                                            usedCount = usedCount + 1;
 
                                         }
                                     }
@@ -4117,11 +4117,11 @@ namespace SoldeVex.PriveBex.Business.BN
 
                             else
                             {
-                                var needle2 = DataCostType.AsParallel().Where(x => x["CostType"].ToString() == itemData["CostType"].ToString()).Select(x => x);
+                                var matchingLines = DataCostType.AsParallel().Where(x => x["CostType"].ToString() == coverRule["CostType"].ToString()).Select(x => x);
 
-                                foreach (var item1 in needle2)
+                                foreach (var line in matchingLines)
                                 {
-                                    result2.Add(item1);
+                                    allowedLines.Add(line);
                                 }
 
 
@@ -4137,16 +4137,16 @@ namespace SoldeVex.PriveBex.Business.BN
                 }
 
                 result.success = true;
-                if (message1 != "")
+                if (overCostTypes != "")
                 {
-                    result.message = Core.Application.Message.GetMessage.GetMessageWithParam("MEDOVER", LangID, message1);
+                    result.message = Core.Application.Message.GetMessage.GetMessageWithParam("MEDOVER", LangID, overCostTypes);
                     result.success = false;
                 }
 
 
-                if (result2.Count() > 0)
+                if (allowedLines.Count() > 0)
                 {
-                    result.data = result2;
+                    result.data = allowedLines;
                 }
 
 
@@ -4191,13 +4191,13 @@ namespace SoldeVex.PriveBex.Business.BN
                     item.Remove("ChangeDate");
                     item.Remove("ChangeBy");
 
-                    IEnumerable<Dictionary<string, object>> temp0 = new List<Dictionary<string, object>>();
-                    IEnumerable<Dictionary<string, object>> data1 = new List<Dictionary<string, object>>();
+                    IEnumerable<Dictionary<string, object>> header = new List<Dictionary<string, object>>();
+                    IEnumerable<Dictionary<string, object>> lines = new List<Dictionary<string, object>>();
 
                     item.Add("ClaimStatus", ClaimStatus);
                     item.Add("ChangeDate", "");
                     item.Add("ChangeBy", "");
-                    temp0 = temp0.Concat(new[] { item });
+                    header = header.Concat(new[] { item });
 
                     whereClauses.Add(new WhereClause
                     {
@@ -4211,15 +4211,15 @@ namespace SoldeVex.PriveBex.Business.BN
                         Operator = WhereClauseOperator.Equal,
                         TargetValue = item["HeaderSequence"].ToString()
                     });
-                    data1 = db.GetData("PHRPA0043", whereClauses);
+                    lines = db.GetData("PHRPA0043", whereClauses);
 
                     // Claims with no stored lines are skipped without message.
-                    if (data1.Count() > 0)
+                    if (lines.Count() > 0)
                     {
                         // Each claim is saved in its own SaveClaim transaction, so earlier claims
                         // stay committed when a later one fails. Each claim gets an errorMessage
                         // of its own.
-                        SaveClaim(db, temp0, data1, ActionSave.Edit, false, false, Token, ref errorMessage);
+                        SaveClaim(db, header, lines, ActionSave.Edit, false, false, Token, ref errorMessage);
 
                         if (!string.IsNullOrEmpty(errorMessage.text))
                         {
@@ -4284,9 +4284,9 @@ namespace SoldeVex.PriveBex.Business.BN
                 TargetValue = EmployeeID
             });
 
-            var ph = db.GetData("PHRPA0040", whereClauses);
+            var masterData = db.GetData("PHRPA0040", whereClauses);
 
-            if (ph.Count() == 0)
+            if (masterData.Count() == 0)
             {
                 result.success = false;
 
