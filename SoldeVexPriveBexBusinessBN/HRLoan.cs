@@ -76,9 +76,9 @@ namespace SoldeVex.PriveBex.Business.BN
                 }
 
                 string InterestMethod = DataLoanType.FirstOrDefault()["InterestMethod"].ToString();
-                string str = InterestMethod.Split('/')[0];
+                string dayCount = InterestMethod.Split('/')[0];
                 decimal days = 0;
-                decimal lday = Convert.ToDecimal(InterestMethod.Split('/')[1]);
+                decimal yearDays = Convert.ToDecimal(InterestMethod.Split('/')[1]);
                 DataLoanPayment = DataLoanPayment.OrderBy(a=>a["StartDate"].ToString()).ToList();
 
                 string strDt = string.Empty;
@@ -88,8 +88,8 @@ namespace SoldeVex.PriveBex.Business.BN
                 Dictionary<string, object> Payment = DataLoanPayment.FirstOrDefault();
                 amount = Convert.ToDecimal(Payment["Amount"].ToString());
 
-                var DataPeleunasan = DataLoanRepayment.Where(a => a["PaymentType"].ToString() == "2000");
-                if (DataPeleunasan.Count() > 0)
+                var DataPelunasan = DataLoanRepayment.Where(a => a["PaymentType"].ToString() == "2000");
+                if (DataPelunasan.Count() > 0)
                 {
                     List<Dictionary<string, object>> Data = new List<Dictionary<string, object>>();
                     string strSql = string.Empty;
@@ -100,8 +100,8 @@ namespace SoldeVex.PriveBex.Business.BN
                     var raCfg = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
 
                     DbAccess dbAccess = new DbAccess(raCfg.DatabaseType, raCfg.Server, raCfg.Database, raCfg.User, raCfg.Password);
-                    String StrSql = String.Format("EXEC PDSLOANLASTBALANCEPELUNASAN '" + SqlQuote(DataLoanHeader["EmployeeID"].ToString()) + "', '" + SqlQuote(DataPeleunasan.FirstOrDefault()["StartDate"].ToString()) + "', '" + SqlQuote(DataLoanHeader["HeaderSequence"].ToString()) + "', '" + SqlQuote(DataLoanHeader["LoanType"].ToString()) + "' ");
-                    Data = dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, StrSql, ref strSql);
+                    String Query = String.Format("EXEC PDSLOANLASTBALANCEPELUNASAN '" + SqlQuote(DataLoanHeader["EmployeeID"].ToString()) + "', '" + SqlQuote(DataPelunasan.FirstOrDefault()["StartDate"].ToString()) + "', '" + SqlQuote(DataLoanHeader["HeaderSequence"].ToString()) + "', '" + SqlQuote(DataLoanHeader["LoanType"].ToString()) + "' ");
+                    Data = dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, Query, ref strSql);
 
                     List<Dictionary<string, object>> Result = new List<Dictionary<string, object>>();
                     dbParameterValues = new DbParameter[0];
@@ -111,8 +111,8 @@ namespace SoldeVex.PriveBex.Business.BN
                     raCfg = ConfigurationManager.GetSection("SolreraDataAccess") as DataConfigSection;
 
                     dbAccess = new DbAccess(raCfg.DatabaseType, raCfg.Server, raCfg.Database, raCfg.User, raCfg.Password);
-                    StrSql = String.Format("EXEC CBWSLOANSIMULATEPELUNASAN '" + SqlQuote(DataLoanHeader["EmployeeID"].ToString()) + "', '" + SqlQuote(DataLoanHeader["HeaderSequence"].ToString()) + "', '" + SqlQuote(Data.FirstOrDefault()["LastTenor"].ToString()) + "', '" + SqlQuote(Data.FirstOrDefault()["LastBalance"].ToString()) + "' ");
-                    Result = dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, StrSql, ref strSql);
+                    Query = String.Format("EXEC CBWSLOANSIMULATEPELUNASAN '" + SqlQuote(DataLoanHeader["EmployeeID"].ToString()) + "', '" + SqlQuote(DataLoanHeader["HeaderSequence"].ToString()) + "', '" + SqlQuote(Data.FirstOrDefault()["LastTenor"].ToString()) + "', '" + SqlQuote(Data.FirstOrDefault()["LastBalance"].ToString()) + "' ");
+                    Result = dbAccess.ExecuteToDictionary(dbParameterValues, ref dbParameterReturns, Query, ref strSql);
                     foreach (Dictionary<string, object> item in Result)
                     {
                         dataResult.Add(item);
@@ -128,10 +128,10 @@ namespace SoldeVex.PriveBex.Business.BN
                         DateTime dtEnd = DateConverter.Instance.DateStrDB8ToDatetime(dtstart).AddMonths(1);
                         string EndDate = DateConverter.Instance.DatetimeToDateStrDB8(dtEnd.AddDays(-1));
 
-                        if (str == "act")
+                        if (dayCount == "act")
                             days = System.DateTime.DaysInMonth(Convert.ToInt32(strDt.Substring(0, 4)), Convert.ToInt32(strDt.Substring(4, 2)));
                         else
-                            days = Convert.ToInt16(str);
+                            days = Convert.ToInt16(dayCount);
 
                         item["EmployeeID"] = DataLoanHeader["EmployeeID"];
                         item["HeaderSequence"] = DataLoanHeader["HeaderSequence"];
@@ -188,7 +188,7 @@ namespace SoldeVex.PriveBex.Business.BN
                             {
                                 Dictionary<string, object> Loan = DataLoanRepayments.FirstOrDefault();
 
-                                if (str == "act")
+                                if (dayCount == "act")
                                     if (Loan["StartDate"].ToString().Substring(0, 6).CompareTo(dtstart.ToString().Substring(0, 6)) == 0)
                                         if (Loan["StartDate"].ToString().Substring(6, 2).CompareTo("01") != 0)
                                         {
@@ -199,14 +199,14 @@ namespace SoldeVex.PriveBex.Business.BN
                                             double totalday = (date2 - date1).TotalDays;
                                             days = Convert.ToDecimal(totalday);
                                         }
-                                decimal Pyaments = Convert.ToDecimal(Loan["Amount"].ToString());
+                                decimal Instalment = Convert.ToDecimal(Loan["Amount"].ToString());
                                 decimal rateInt = Convert.ToDecimal(Loan["RateofInterest"].ToString());
-                                decimal Interest = amount * rateInt * days / lday / 100;
+                                decimal Interest = amount * rateInt * days / yearDays / 100;
                                 decimal Principal = 0;
                                 if (Loan["RepaymentType"].ToString() == "10")
-                                    Principal = Pyaments ;
+                                    Principal = Instalment ;
                                 else if (Loan["RepaymentType"].ToString() == "20")
-                                    Principal = Pyaments - Interest;
+                                    Principal = Instalment - Interest;
                                 if (Principal > amount)
                                     Principal = amount;
                                 amount = amount - Principal;
@@ -231,7 +231,7 @@ namespace SoldeVex.PriveBex.Business.BN
                                 {
                                     Dictionary<string, object> Loan = DataLoanRepayments2.FirstOrDefault();
                                     decimal rateInt = Convert.ToDecimal(Loan["RateofInterest"].ToString());
-                                    decimal Interest = amount * rateInt * days / lday / 100;
+                                    decimal Interest = amount * rateInt * days / yearDays / 100;
 
                                     item["Interest"] = Interest;
                                     item["Period"] = dtstart.Substring(0, 4);
