@@ -278,8 +278,8 @@ namespace SoldeVex.PriveBex.Business.BN
                         // header has the same Sequence. Both sides are compared as strings, so 1
                         // and "1" match. For example, with stored 1 and 2 and incoming 2 and 3,
                         // row 2 is updated and row 3 is inserted.
-                        int jumlahDetail = CheckDetail.Where(x => x["Sequence"].ToString() == seq).Count();
-                        if (jumlahDetail == 0)
+                        int matchCount = CheckDetail.Where(x => x["Sequence"].ToString() == seq).Count();
+                        if (matchCount == 0)
                         {
                             insert.Add(row);
                         }
@@ -418,10 +418,10 @@ namespace SoldeVex.PriveBex.Business.BN
             IEnumerable<Dictionary<String, Object>> checkseq = db.GetData("PHRPA0032", columns, wheres);
             if (checkseq.Count() > 0)
             {
-                Dictionary<String, Object> arr = checkseq.ElementAt(0);
-                if (!String.IsNullOrWhiteSpace(arr["Seq"].ToString()))
+                Dictionary<String, Object> maxID = checkseq.ElementAt(0);
+                if (!String.IsNullOrWhiteSpace(maxID["Seq"].ToString()))
                 {
-                    seq = arr["Seq"].ToString();
+                    seq = maxID["Seq"].ToString();
                 }
             }
 
